@@ -1,0 +1,8 @@
+namespace Evritra.VantageService.ContractHandler.WMIHandler
+{
+    public interface IActionFilter
+    {
+        void PreAction();
+        void PostAction();
+    }
+}
