@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Evritra.Vantage.Utilities.CVHelper.Validation;
-using Evritra.VantageService.InstallerHelper;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.LogUtil;

@@ -1,8 +1,6 @@
 using System;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
-using Windows.Networking.Proximity;
-using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 
 namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Model;
 using Newtonsoft.Json.Linq;
-using Windows.Devices.Geolocation;
-using Windows.Foundation;
 using Windows.Networking.Connectivity;
 using Evritra.VantageService.Configurations;
 using Evritra.VantageService.Utilities;

@@ -33,7 +33,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                 {
                     case "FireEvent":
                         var ev = Serialization<Event>.FromJson(payload);
-                        VantageService.EventPump.EventPump.Instance.FireEvent(ev);
+                        Evritra.VantageService.EventPump.EventPump.Instance.FireEvent(ev);
                         break;
                     case "RegisterEvent":
                         var subscription = Serialization<EventSubscription>.FromJson(payload);

@@ -1,8 +1,6 @@
 using Evritra.VantageService.Utilities.Contract;
 using System;
 using Evritra.VantageService.Utilities.LogUtil;
-using Evritra.VantageService.Exceptions;
-using Evritra.ImController.Contracts.ImManagement;
 using System.Management;
 using Newtonsoft.Json;
 using Evritra.ImController.Contracts.SystemManagement.SuperResolution;

@@ -60,7 +60,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                         HasAllUserUninstalled = HasAllUserUninstalled(args.PackageFullName)
                     };
 
-                    var ev = new VantageService.Utilities.EventHub.EventArgs.Event
+                    var ev = new Evritra.VantageService.Utilities.EventHub.EventArgs.Event
                     {
                         Name = KnownEvents.AppxDeploymentMonitor.ToString(),
                         EventArgs = eventArg.ToJson()
