@@ -1,0 +1,76 @@
+using System.IO;
+using Evritra.Vantage;
+using Evritra.Vantage.Utilities.CVHelper;
+using Evritra.Vantage.Utilities.CVHelper.Validation;
+using Evritra.VantageService.Tests.Support;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Evritra.VantageService.Tests
+{
+    [Collection("service process")]
+    public class TrustGateTests
+    {
+        private const string ReadSetting =
+            "{\"Contract\":\"Evritra.Vantage.AddinSetting\",\"Command\":\"ReadSetting\",\"Payload\":\"{\\\"Component\\\":\\\"Gate\\\",\\\"Key\\\":\\\"k\\\",\\\"UserName\\\":\\\"u\\\"}\"}";
+
+        private readonly ServiceFixture _service;
+
+        public TrustGateTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public void UnsignedCallerIsDeniedAndSignedChildIsServed()
+        {
+            var denied = JObject.Parse(new RpcClient(_service.Endpoint).MakeRequest(ReadSetting));
+            Assert.Equal(403, (int)denied["ErrorCode"]);
+            Assert.Equal("Service do not trust the connecting Client", (string)denied["ErrorDesc"]);
+
+            var served = JObject.Parse(_service.SendFrom(ServiceFixture.BuildClient(TestSigning.Maker), ReadSetting));
+            Assert.Equal(0, (int)served["ErrorCode"]);
+        }
+
+        [Fact]
+        public void SignatureMustChainToATrustedRootAndNameTheMaker()
+        {
+            var unsigned = ServiceFixture.BuildClient(null);
+            Assert.False(CvHelper.IsAssemblyTrusted(unsigned, out _));
+
+            var signed = ServiceFixture.BuildClient(TestSigning.Maker);
+            Assert.True(CvHelper.IsAssemblyTrusted(signed, out var hint), hint);
+
+            var untrusted = ServiceFixture.BuildClient(TestSigning.Untrusted);
+            Assert.False(CvHelper.IsAssemblyTrusted(untrusted, out _));
+
+            // a byte changed inside the signed image breaks the signature
+            var bytes = File.ReadAllBytes(signed);
+            bytes[200] ^= 0xFF;
+            File.WriteAllBytes(signed, bytes);
+            Assert.False(CvHelper.IsAssemblyTrusted(signed, out _));
+        }
+
+        [Fact]
+        public void ProcessPathOfAMonoProgramIsTheAssemblyItRuns()
+        {
+            var client = ServiceFixture.BuildClient(null);
+            var process = ServiceFixture.Run("mono", client + " no-such-endpoint", Path.GetDirectoryName(client), redirectInput: true);
+            try
+            {
+                Assert.Equal(client, ProcTrustedStatusHelper.GetProcessFullPath((uint)process.Id));
+            }
+            finally
+            {
+                process.Kill();
+            }
+        }
+
+        [Fact]
+        public void StopsCleanlyOnSigterm()
+        {
+            Assert.Equal(0, _service.Stop());
+            _service.Start();
+        }
+    }
+}
