@@ -1,6 +1,6 @@
 using System.IO;
-using System.Threading;
 using Evritra.VantageService.LocalSettings;
+using Evritra.VantageService.Tests.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -13,20 +13,10 @@ namespace Evritra.VantageService.Tests
             LocalSettingsDb.Setup(Path.Combine(Path.GetTempPath(), "settings-" + System.Guid.NewGuid().ToString("N") + ".db"));
         }
 
-        internal static JObject Dispatch(string contract, string command, string payload)
-        {
-            var request = new JObject { ["Contract"] = contract, ["Command"] = command, ["Payload"] = payload }.ToString();
-            using (var dispatcher = new MessageDispacher(new ManualResetEvent(false), (uint)System.Diagnostics.Process.GetCurrentProcess().Id))
-            {
-                Assert.True(dispatcher.RequestMade(request, out var response));
-                return JObject.Parse(response);
-            }
-        }
-
         private static JObject Setting(string command, string component, string key, string value = null)
         {
             var payload = new JObject { ["Component"] = component, ["Key"] = key, ["Value"] = value, ["UserName"] = "alice" };
-            return Dispatch("Evritra.Vantage.AddinSetting", command, payload.ToString());
+            return Dispatcher.Dispatch("Evritra.Vantage.AddinSetting", command, payload.ToString());
         }
 
         [Fact]
@@ -51,14 +41,14 @@ namespace Evritra.VantageService.Tests
         {
             Setting("WriteSetting", "PerUser", "k", "alice's");
             var bob = new JObject { ["Component"] = "PerUser", ["Key"] = "k", ["UserName"] = "bob" };
-            var read = Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", bob.ToString());
+            var read = Dispatcher.Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", bob.ToString());
             Assert.Equal(JTokenType.Null, JObject.Parse((string)read["Payload"])["Value"].Type);
         }
 
         [Fact]
         public void PayloadThatIsNotASettingAnswers498()
         {
-            var response = Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", "not json");
+            var response = Dispatcher.Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", "not json");
             Assert.Equal(498, (int)response["ErrorCode"]);
         }
     }
