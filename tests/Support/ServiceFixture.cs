@@ -60,13 +60,13 @@ namespace Evritra.VantageService.Tests.Support
             return Service.ExitCode;
         }
 
-        /// <summary>Builds the client program in a folder of its own, signed by the signer when one is given.</summary>
-        public static string BuildClient(TestSigning.Signer signer)
+        /// <summary>Builds the client program (or the one of that source) in a folder of its own, signed by the signer when one is given.</summary>
+        public static string BuildClient(TestSigning.Signer signer, string source = ClientSource)
         {
             var folder = Path.Combine(Path.GetTempPath(), "vantage-client-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(OutputFolder, "EvritraVantageService.exe"), Path.Combine(folder, "EvritraVantageService.exe"));
-            File.WriteAllText(Path.Combine(folder, "VantageClient.cs"), ClientSource);
+            File.WriteAllText(Path.Combine(folder, "VantageClient.cs"), source);
             var compiler = Run("mcs", "-out:VantageClient.exe -r:EvritraVantageService.exe VantageClient.cs", folder);
             compiler.WaitForExit();
             var client = Path.Combine(folder, "VantageClient.exe");
