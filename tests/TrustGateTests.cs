@@ -58,7 +58,13 @@ namespace Evritra.VantageService.Tests
             var process = ServiceFixture.Run("mono", client + " no-such-endpoint", Path.GetDirectoryName(client), redirectInput: true);
             try
             {
-                Assert.Equal(client, ProcTrustedStatusHelper.GetProcessFullPath((uint)process.Id));
+                // Process.Start can return before the child has run exec: until then it shows this process's path
+                var path = "";
+                for (var tries = 0; tries < 50 && path != client; tries++, System.Threading.Thread.Sleep(100))
+                {
+                    path = ProcTrustedStatusHelper.GetProcessFullPath((uint)process.Id);
+                }
+                Assert.Equal(client, path);
             }
             finally
             {
