@@ -1,5 +1,54 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
 using Evritra.VantageService.Utilities.RegistryUtil;
+
+namespace DeviceInformation
+{
+    /// <summary>
+    /// Where Windows keeps the device's description: registry values first, WMI (root\cimv2) for the rest.
+    /// </summary>
+    internal static class HostData
+    {
+        private static readonly IRegistryQuery Registry = new RegistryHelper();
+
+        /// <summary>A registry value as text; null when the key or the value does not exist.</summary>
+        public static string RegistryValue(string keyPath, string valueName)
+        {
+            return Registry.QueryValue(keyPath, valueName, true);
+        }
+
+        /// <summary>The instances of a WMI class; none when WMI has no such class.</summary>
+        public static List<ManagementBaseObject> WmiInstances(string className)
+        {
+            using (var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM " + className))
+            {
+                return searcher.Get().Cast<ManagementBaseObject>().ToList();
+            }
+        }
+
+        /// <summary>A property of a WMI object; null when the object does not have it.</summary>
+        public static object WmiProperty(ManagementBaseObject instance, string name)
+        {
+            try
+            {
+                return instance[name];
+            }
+            catch (ManagementException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>A property of the first instance of a WMI class; null when there is none.</summary>
+        public static object Wmi(string className, string name)
+        {
+            var instance = WmiInstances(className).FirstOrDefault();
+            return instance == null ? null : WmiProperty(instance, name);
+        }
+    }
+}
 
 namespace DeviceInformation.OS
 {
@@ -26,24 +75,42 @@ namespace DeviceInformation.OS
     public class WindowsInfo : IWindowsInfo
     {
         private const string CiPolicyKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\CI\Policy";
-        private readonly IRegistryQuery _registry = new RegistryHelper();
+        private const string CurrentVersionKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        private const string OemInformationKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\OEMInformation";
+        private const string InternationalKey = @"HKEY_CURRENT_USER\Control Panel\International";
 
         /// <summary>
         /// Windows in S mode requires signed code by SKU policy.
         /// </summary>
-        public bool IsSMode => _registry.QueryValue(CiPolicyKey, "SkuPolicyRequired", true) == "1";
+        public bool IsSMode => HostData.RegistryValue(CiPolicyKey, "SkuPolicyRequired") == "1";
 
-        public bool IsEnterpriseDomain => throw new NotImplementedException("Utilities.DeviceFilter");
+        public bool IsEnterpriseDomain => true.Equals(HostData.Wmi("Win32_ComputerSystem", "PartOfDomain"));
 
-        public string PreloadSignature => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The signature the maker's factory image leaves; null on a device without one.
+        /// </summary>
+        public string PreloadSignature => HostData.RegistryValue(OemInformationKey, "PreloadSignature");
 
-        public string OsFullVersion => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// Major.Minor.Build.UBR, as far as Windows records them.
+        /// </summary>
+        public string OsFullVersion => string.Join(".", new[] { "CurrentMajorVersionNumber", "CurrentMinorVersionNumber", "CurrentBuildNumber", "UBR" }
+            .Select(name => HostData.RegistryValue(CurrentVersionKey, name)).TakeWhile(value => value != null));
 
-        public string OsBitness => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// e.g. "64-bit".
+        /// </summary>
+        public string OsBitness => HostData.Wmi("Win32_OperatingSystem", "OSArchitecture")?.ToString() ?? string.Empty;
 
-        public string CurrentGeo => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The two-letter name of the user's region, e.g. "US".
+        /// </summary>
+        public string CurrentGeo => HostData.RegistryValue(InternationalKey + @"\Geo", "Name") ?? string.Empty;
 
-        public string CurrentLocale => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The user's locale, e.g. "en-US".
+        /// </summary>
+        public string CurrentLocale => HostData.RegistryValue(InternationalKey, "LocaleName") ?? string.Empty;
     }
 }
 
@@ -76,24 +143,62 @@ namespace DeviceInformation.Smbios
         public string ProcessorType { get; set; }
     }
 
+    /// <summary>
+    /// The SMBIOS strings Windows copies to HKLM\HARDWARE\DESCRIPTION\System\BIOS; an absent value reads as "".
+    /// </summary>
     public class SmbInfo : ISmbInfo
     {
-        public string Family => throw new NotImplementedException("Utilities.DeviceFilter");
+        private const string BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
 
-        public string Enclosure => throw new NotImplementedException("Utilities.DeviceFilter");
+        public string Family => Bios("SystemFamily");
 
-        public object Brand => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The SMBIOS chassis type number (e.g. "10" for a notebook).
+        /// </summary>
+        public string Enclosure => (HostData.Wmi("Win32_SystemEnclosure", "ChassisTypes") as Array)?.Cast<object>().FirstOrDefault()?.ToString() ?? string.Empty;
 
-        public string SubBrand => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The family's first word, e.g. "ThinkPad" of "ThinkPad X1 Carbon".
+        /// </summary>
+        public object Brand => FamilyWord(0);
 
-        public string Manufacturer => throw new NotImplementedException("Utilities.DeviceFilter");
+        /// <summary>
+        /// The family's second word, e.g. "X1" of "ThinkPad X1 Carbon".
+        /// </summary>
+        public string SubBrand => FamilyWord(1);
 
-        public string MTM => throw new NotImplementedException("Utilities.DeviceFilter");
+        public string Manufacturer => Bios("SystemManufacturer");
+
+        /// <summary>
+        /// The machine type model, which the maker writes as the SMBIOS product name.
+        /// </summary>
+        public string MTM => Bios("SystemProductName");
+
+        private static string Bios(string valueName)
+        {
+            return HostData.RegistryValue(BiosKey, valueName) ?? string.Empty;
+        }
+
+        private string FamilyWord(int index)
+        {
+            var words = Family.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            return index < words.Length ? words[index] : string.Empty;
+        }
     }
 
+    /// <summary>
+    /// The first processor as Windows describes it in the registry.
+    /// </summary>
     public class Processor : IProcessor
     {
-        public ProcessorInfo ProcessorInfo => throw new NotImplementedException("Utilities.DeviceFilter");
+        private const string CentralProcessorKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\CentralProcessor\0";
+        private const string EnvironmentKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+
+        public ProcessorInfo ProcessorInfo => new ProcessorInfo
+        {
+            Name = HostData.RegistryValue(CentralProcessorKey, "ProcessorNameString")?.Trim() ?? string.Empty,
+            ProcessorType = HostData.RegistryValue(EnvironmentKey, "PROCESSOR_ARCHITECTURE") ?? string.Empty
+        };
     }
 }
 

@@ -57,7 +57,8 @@ namespace Evritra.VantageService.EventPump
             }
             _stopped = true;
             _hasEvent.Set();
-            _eventNotifyThread.Join(3000);
+            if (_eventNotifyThread.IsAlive)
+                _eventNotifyThread.Join(3000);
         }
 
         public void FireEvent(Event oneEvent)
