@@ -1,5 +1,6 @@
 using Mono.Unix;
 using Mono.Unix.Native;
+using System;
 using System.Threading;
 
 namespace Evritra.VantageService
@@ -23,6 +24,9 @@ namespace Evritra.VantageService
             }) { IsBackground = true, Name = "SignalWatcher" }.Start();
 
             service.Wait();
+            // Returning from Main, Mono would wait for the end of every background thread, and a pool thread parked
+            // in a timed wait can hold the exit for up to a minute; the process ends here instead.
+            Environment.Exit(0);
             return 0;
         }
     }
