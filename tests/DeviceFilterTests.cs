@@ -11,6 +11,8 @@ using Xunit;
 
 namespace Evritra.VantageService.Tests
 {
+    // In the service process collection, as the other tests that set the device's data.
+    [Collection("service process")]
     public class DeviceFilterTests
     {
         private const string Bios = @"HARDWARE\DESCRIPTION\System\BIOS";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using Evritra.VantageService.Utilities.RegistryUtil;
@@ -28,12 +29,12 @@ namespace DeviceInformation
             }
         }
 
-        /// <summary>A property of a WMI object; null when the object does not have it.</summary>
+        /// <summary>A property of a WMI object; null when there is no object or it does not have the property.</summary>
         public static object WmiProperty(ManagementBaseObject instance, string name)
         {
             try
             {
-                return instance[name];
+                return instance?[name];
             }
             catch (ManagementException)
             {
@@ -44,8 +45,7 @@ namespace DeviceInformation
         /// <summary>A property of the first instance of a WMI class; null when there is none.</summary>
         public static object Wmi(string className, string name)
         {
-            var instance = WmiInstances(className).FirstOrDefault();
-            return instance == null ? null : WmiProperty(instance, name);
+            return WmiProperty(WmiInstances(className).FirstOrDefault(), name);
         }
     }
 }
@@ -67,6 +67,12 @@ namespace DeviceInformation.OS
         string CurrentGeo { get; }
 
         string CurrentLocale { get; }
+
+        string OsName { get; }
+
+        string OsSku { get; }
+
+        string FirstRunDate { get; }
     }
 
     /// <summary>
@@ -111,6 +117,23 @@ namespace DeviceInformation.OS
         /// The user's locale, e.g. "en-US".
         /// </summary>
         public string CurrentLocale => HostData.RegistryValue(InternationalKey, "LocaleName") ?? string.Empty;
+
+        /// <summary>
+        /// e.g. "Windows 10 Pro".
+        /// </summary>
+        public string OsName => HostData.RegistryValue(CurrentVersionKey, "ProductName") ?? string.Empty;
+
+        /// <summary>
+        /// The edition, e.g. "Professional".
+        /// </summary>
+        public string OsSku => HostData.RegistryValue(CurrentVersionKey, "EditionID") ?? string.Empty;
+
+        /// <summary>
+        /// When Windows was installed (InstallDate holds seconds since 1970), in UTC, e.g. "2023-04-01T10:20:30Z".
+        /// </summary>
+        public string FirstRunDate => long.TryParse(HostData.RegistryValue(CurrentVersionKey, "InstallDate"), out var seconds)
+            ? DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)
+            : string.Empty;
     }
 }
 
@@ -129,6 +152,16 @@ namespace DeviceInformation.Smbios
         string Manufacturer { get; }
 
         string MTM { get; }
+
+        string SerialNumber { get; }
+
+        string BiosVersion { get; }
+
+        string BiosDate { get; }
+
+        string EcVersion { get; }
+
+        string Sku { get; }
     }
 
     public interface IProcessor
@@ -141,6 +174,10 @@ namespace DeviceInformation.Smbios
         public string Name { get; set; }
 
         public string ProcessorType { get; set; }
+
+        public string Vendor { get; set; }
+
+        public string AddressWidth { get; set; }
     }
 
     /// <summary>
@@ -174,6 +211,29 @@ namespace DeviceInformation.Smbios
         /// </summary>
         public string MTM => Bios("SystemProductName");
 
+        /// <summary>
+        /// Windows keeps no copy of the serial number in the registry: WMI's Win32_BIOS.
+        /// </summary>
+        public string SerialNumber => HostData.Wmi("Win32_BIOS", "SerialNumber")?.ToString().Trim() ?? string.Empty;
+
+        public string BiosVersion => Bios("BIOSVersion");
+
+        public string BiosDate => Bios("BIOSReleaseDate");
+
+        /// <summary>
+        /// The embedded controller's firmware release, "major.minor".
+        /// </summary>
+        public string EcVersion
+        {
+            get
+            {
+                var major = Bios("ECFirmwareMajorRelease");
+                return major.Length == 0 ? major : major + "." + Bios("ECFirmwareMinorRelease");
+            }
+        }
+
+        public string Sku => Bios("SystemSKU");
+
         private static string Bios(string valueName)
         {
             return HostData.RegistryValue(BiosKey, valueName) ?? string.Empty;
@@ -187,7 +247,7 @@ namespace DeviceInformation.Smbios
     }
 
     /// <summary>
-    /// The first processor as Windows describes it in the registry.
+    /// The first processor as Windows describes it in the registry, and its address width from WMI.
     /// </summary>
     public class Processor : IProcessor
     {
@@ -197,14 +257,33 @@ namespace DeviceInformation.Smbios
         public ProcessorInfo ProcessorInfo => new ProcessorInfo
         {
             Name = HostData.RegistryValue(CentralProcessorKey, "ProcessorNameString")?.Trim() ?? string.Empty,
-            ProcessorType = HostData.RegistryValue(EnvironmentKey, "PROCESSOR_ARCHITECTURE") ?? string.Empty
+            ProcessorType = HostData.RegistryValue(EnvironmentKey, "PROCESSOR_ARCHITECTURE") ?? string.Empty,
+            Vendor = HostData.RegistryValue(CentralProcessorKey, "VendorIdentifier") ?? string.Empty,
+            AddressWidth = HostData.Wmi("Win32_Processor", "AddressWidth")?.ToString() ?? string.Empty
         };
     }
 }
 
 namespace DeviceInformation.Contracts.SystemInfomation.MachineInformation
 {
+    using Evritra.VantageService.ContractHandler.DeviceInfo.Contract;
+    using Newtonsoft.Json;
+
+    /// <summary>
+    /// The machine's information for add-ins: Get-MachineInformation, and Shared\MachineInformation.xml.
+    /// </summary>
     public class MachineInformation : Evritra.VantageService.Utilities.SerializeUtil.Serialization<MachineInformation>
     {
+        [JsonProperty("deviceId")]
+        public string DeviceId { get; set; }
+
+        [JsonProperty("bios")]
+        public BiosInfo Bios { get; set; }
+
+        [JsonProperty("cpu")]
+        public CPUInfo Cpu { get; set; }
+
+        [JsonProperty("os")]
+        public OperatingSystemInfo Os { get; set; }
     }
 }

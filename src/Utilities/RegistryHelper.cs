@@ -47,6 +47,15 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
+        /// <summary>The names of a key's subkeys, or null when the key does not exist.</summary>
+        public string[] GetSubKeyNames(string keyPath, bool is64BitView)
+        {
+            using (var key = OpenKey(keyPath, is64BitView, false))
+            {
+                return key?.GetSubKeyNames();
+            }
+        }
+
         public void WriteValue(string keyPath, string valueName, string value, bool is64BitView, RegistryValueType valueType = RegistryValueType.String)
         {
             using (var key = OpenKey(keyPath, is64BitView, true))

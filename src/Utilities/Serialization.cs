@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
@@ -34,13 +35,21 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
             return JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented);
         }
 
+        /// <summary>
+        /// The XML declares UTF-8, the encoding in which File.WriteAllText stores it.
+        /// </summary>
         public string ToXml()
         {
-            using (var writer = new StringWriter())
+            using (var writer = new Utf8StringWriter())
             {
                 new XmlSerializer(GetType()).Serialize(writer, this);
                 return writer.ToString();
             }
+        }
+
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public override Encoding Encoding => Encoding.UTF8;
         }
     }
 

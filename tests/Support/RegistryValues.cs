@@ -57,6 +57,7 @@ namespace Evritra.VantageService.Tests.Support
         {
             _restore.Reverse();
             _restore.ForEach(restore => restore());
+            _restore.Clear();
         }
     }
 }
