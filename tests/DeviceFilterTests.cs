@@ -61,7 +61,9 @@ namespace Evritra.VantageService.Tests
         [Fact]
         public void SelfSelectUpdateKeepsTheFieldsItLeavesOut()
         {
-            var file = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Lenovo/Vantage/SystemData/SelfSelect/selfselect.config";
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "/Lenovo";
+            var file = folder + "/Vantage/SystemData/SelfSelect/selfselect.config";
+            var folderExisted = Directory.Exists(folder);
             var saved = File.Exists(file) ? File.ReadAllText(file) : null;
             const string key = @"Software\WOW6432Node\Evritra\VantageService";
             using (new RegistryValues().Keep(Registry.CurrentUser, key, "Segment").Keep(Registry.CurrentUser, key, "SMBRole").Keep(Registry.CurrentUser, key, "CustomTags"))
@@ -84,7 +86,11 @@ namespace Evritra.VantageService.Tests
                 }
                 finally
                 {
-                    if (saved == null)
+                    if (!folderExisted)
+                    {
+                        Directory.Delete(folder, true);
+                    }
+                    else if (saved == null)
                     {
                         File.Delete(file);
                     }
