@@ -3,6 +3,7 @@ using System.IO;
 using Evritra.VantageService.Tests.Support;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Evritra.VantageService.Tests
@@ -25,14 +26,14 @@ namespace Evritra.VantageService.Tests
         [Fact]
         public void ImcStatusFollowsTheImControllerServiceKey()
         {
-            using (new MachineValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VantageSRV_is1", "DisplayVersion", "3.2.1.0"))
+            using (new RegistryValues().Set(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\VantageSRV_is1", "DisplayVersion", "3.2.1.0"))
             {
                 var status = ImcStatus();
                 Assert.False((bool)status["IsImcInstalled"]);
                 Assert.False((bool)status["IsImcRunning"]);
                 Assert.Equal("3.2.1.0", (string)status["VantageSvcVersion"]);
 
-                using (new MachineValue(@"SYSTEM\CurrentControlSet\Services\ImControllerService", "ImagePath", "ImController.Service.exe"))
+                using (new RegistryValues().Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\ImControllerService", "ImagePath", "ImController.Service.exe"))
                 {
                     status = ImcStatus();
                     Assert.True((bool)status["IsImcInstalled"]);

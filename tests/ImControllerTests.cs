@@ -2,6 +2,7 @@ using Evritra.ImController.Contracts;
 using Evritra.ImController.Contracts.SystemManagement.FlipToBoot;
 using Evritra.VantageService.Tests.Support;
 using Newtonsoft.Json.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Evritra.VantageService.Tests
@@ -15,7 +16,7 @@ namespace Evritra.VantageService.Tests
         public void UnservedContractComesBackThroughImController()
         {
             var payload = "{\"Name\":\"a/b <&>\",\"Count\":5,\"Ratio\":1.5,\"On\":true,\"None\":null,\"List\":[1,\"x\",{}],\"Child\":{\"Key\":\"v\"}}";
-            using (new MachineValue(MachineValue.CloudLinks, "Subscription", MachineValue.Nowhere + "/VantageSubscription.xml"))
+            using (new RegistryValues().Set(Registry.LocalMachine, RegistryValues.CloudLinks, "Subscription", RegistryValues.Nowhere + "/VantageSubscription.xml"))
             {
                 var response = Dispatcher.Dispatch("Demo.Echo", "Get-Value", payload);
                 Assert.Equal(0, (int)response["ErrorCode"]);

@@ -3,6 +3,7 @@ using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper;
 using Evritra.VantageService.ContractHandler.DeviceInfo;
 using Evritra.VantageService.Tests.Support;
 using Windows.Security.Credentials;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Evritra.VantageService.Tests
@@ -11,7 +12,7 @@ namespace Evritra.VantageService.Tests
     {
         private const string Keystore = "Evritra Vantage Keystore";
         private readonly string _userIdBefore = VaultUserId();
-        private readonly MachineValue _upeHost = new MachineValue(MachineValue.CloudLinks, "UpeUrlHost", MachineValue.Nowhere);
+        private readonly RegistryValues _upeHost = new RegistryValues().Set(Registry.LocalMachine, RegistryValues.CloudLinks, "UpeUrlHost", RegistryValues.Nowhere);
 
         private static string VaultUserId()
         {

@@ -9,6 +9,11 @@ namespace Evritra.VantageService.Tests.Support
     /// </summary>
     public sealed class RegistryValues : IDisposable
     {
+        public const string CloudLinks = @"SOFTWARE\WOW6432Node\Evritra\VantageService\CloudLinks";
+
+        /// <summary>A loopback address where nothing listens, so that no test calls an outside host.</summary>
+        public const string Nowhere = "http://127.0.0.1:9";
+
         private readonly List<Action> _restore = new List<Action>();
 
         public RegistryValues Set(RegistryKey hive, string path, string name, object value)
