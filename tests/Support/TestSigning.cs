@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using Mono.Security.Authenticode;
 using Mono.Security.X509;
 using Mono.Security.X509.Extensions;
@@ -53,6 +55,24 @@ namespace Evritra.VantageService.Tests.Support
             {
                 throw new IOException("signing failed: " + path);
             }
+        }
+
+        /// <summary>The document with the signer's enveloped XML signature, its certificates in KeyInfo.</summary>
+        public static string SignXml(string xml, Signer signer)
+        {
+            var document = new XmlDocument { PreserveWhitespace = true };
+            document.LoadXml(xml);
+            var signedXml = new SignedXml(document) { SigningKey = signer.Key };
+            signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
+            var reference = new Reference(string.Empty) { DigestMethod = SignedXml.XmlDsigSHA256Url };
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            signedXml.AddReference(reference);
+            var certificates = new KeyInfoX509Data(new SystemX509.X509Certificate2(signer.Certificate));
+            certificates.AddCertificate(new SystemX509.X509Certificate2(signer.Issuer));
+            signedXml.KeyInfo.AddClause(certificates);
+            signedXml.ComputeSignature();
+            document.DocumentElement.AppendChild(document.ImportNode(signedXml.GetXml(), true));
+            return document.OuterXml;
         }
 
         private static byte[] CreateCa(string name, out RSA key)
