@@ -143,9 +143,7 @@ namespace System.Diagnostics.Eventing.Reader
         private readonly EventLogQuery _query;
         private readonly string _provider;
         private readonly int? _eventId;
-        private readonly object _gate = new object();
-        private Thread _thread;
-        private ManualResetEvent _stop;
+        private readonly PollThread _poller = new PollThread();
 
         public EventLogWatcher(EventLogQuery eventQuery)
         {
@@ -160,7 +158,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         public bool Enabled
         {
-            get { lock (_gate) return _thread != null; }
+            get { return _poller.IsRunning; }
             set
             {
                 if (value) Start(); else Stop();
@@ -171,30 +169,12 @@ namespace System.Diagnostics.Eventing.Reader
 
         private void Start()
         {
-            lock (_gate)
-            {
-                if (_thread != null) return;
-                var path = EventLogFiles.LogPath(_query.Path);
-                var offset = File.Exists(path) ? new FileInfo(path).Length : 0;
-                var stop = new ManualResetEvent(false);
-                _stop = stop;
-                _thread = new Thread(() => Run(path, offset, stop)) { IsBackground = true, Name = "EventLogWatcher" };
-                _thread.Start();
-            }
+            var path = EventLogFiles.LogPath(_query.Path);
+            var offset = File.Exists(path) ? new FileInfo(path).Length : 0;
+            _poller.Start("EventLogWatcher", stop => Run(path, offset, stop));
         }
 
-        private void Stop()
-        {
-            Thread thread;
-            lock (_gate)
-            {
-                if (_thread == null) return;
-                _stop.Set();
-                thread = _thread;
-                _thread = null;
-            }
-            if (thread != Thread.CurrentThread) thread.Join();
-        }
+        private void Stop() { _poller.Stop(); }
 
         private void Run(string path, long offset, ManualResetEvent stop)
         {

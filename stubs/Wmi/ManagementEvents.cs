@@ -2,6 +2,7 @@
 // Win32_ProcessStartTrace, one event per process that Linux starts (polled from /proc), and EVRITRA_SR_EVENT, the
 // EC's event, raised whenever the EVRITRA_SR_DATA instances of the watcher's namespace in wmi.json change.
 using System.Collections.Generic;
+using Evritra.Vantage.Stubs;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -44,9 +45,7 @@ namespace System.Management
 
         private readonly string _namespace;
         private readonly EventQuery _query;
-        private readonly object _gate = new object();
-        private Thread _thread;
-        private ManualResetEvent _stop;
+        private readonly PollThread _poller = new PollThread();
 
         public ManagementEventWatcher(EventQuery query) : this(null, query) { }
 
@@ -61,44 +60,27 @@ namespace System.Management
         /// <summary>Starts delivering events; an event class the host does not provide throws ManagementException("Invalid class").</summary>
         public void Start()
         {
-            lock (_gate)
+            if (_poller.IsRunning) return;
+            var eventClass = WmiRepository.ClassOfQuery(_query?.QueryString);
+            Func<IEnumerable<ManagementBaseObject>> poll;
+            if (string.Equals(eventClass, ProcessStartTrace, StringComparison.OrdinalIgnoreCase))
             {
-                if (_thread != null) return;
-                var eventClass = WmiRepository.ClassOfQuery(_query?.QueryString);
-                Func<IEnumerable<ManagementBaseObject>> poll;
-                if (string.Equals(eventClass, ProcessStartTrace, StringComparison.OrdinalIgnoreCase))
-                {
-                    poll = ProcessStarts();
-                }
-                else if (string.Equals(eventClass, EcEvent, StringComparison.OrdinalIgnoreCase)
-                         && WmiRepository.FindClass(WmiRepository.Load(), _namespace, EcData) != null)
-                {
-                    poll = EcStateChanges();
-                }
-                else
-                {
-                    throw new ManagementException("Invalid class");
-                }
-
-                var stop = new ManualResetEvent(false);
-                _stop = stop;
-                _thread = new Thread(() => Run(poll, stop)) { IsBackground = true, Name = "WMI event watcher" };
-                _thread.Start();
+                poll = ProcessStarts();
             }
+            else if (string.Equals(eventClass, EcEvent, StringComparison.OrdinalIgnoreCase)
+                     && WmiRepository.FindClass(WmiRepository.Load(), _namespace, EcData) != null)
+            {
+                poll = EcStateChanges();
+            }
+            else
+            {
+                throw new ManagementException("Invalid class");
+            }
+
+            _poller.Start("WMI event watcher", stop => Run(poll, stop));
         }
 
-        public void Stop()
-        {
-            Thread thread;
-            lock (_gate)
-            {
-                if (_thread == null) return;
-                _stop.Set();
-                thread = _thread;
-                _thread = null;
-            }
-            if (thread != Thread.CurrentThread) thread.Join();
-        }
+        public void Stop() { _poller.Stop(); }
 
         private void Run(Func<IEnumerable<ManagementBaseObject>> poll, ManualResetEvent stop)
         {
