@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Evritra.VantageService.Tests
 {
+    // in the service process collection, as the other tests that set machine state
+    [Collection("service process")]
     public class ImControllerTests
     {
         private const string FlipToBoot = "SystemManagement.FlipToBoot";

@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Evritra.VantageService.Tests
 {
+    // in the service process collection, as the other tests that set machine state
+    [Collection("service process")]
     public class UpeTests : IDisposable
     {
         private const string Keystore = "Evritra Vantage Keystore";

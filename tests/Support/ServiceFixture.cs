@@ -23,6 +23,13 @@ namespace Evritra.VantageService.Tests.Support
 
         public Process Service { get; private set; }
 
+        // the cloud links point at this machine, where nothing answers, unless a test serves them
+        private readonly RegistryValues _cloudLinks = new RegistryValues()
+            .Set(Microsoft.Win32.Registry.LocalMachine, RegistryValues.CloudLinks, "Hypothesis", RegistryValues.Nowhere + "/HypothesisGroups.xml")
+            .Set(Microsoft.Win32.Registry.LocalMachine, RegistryValues.CloudLinks, "Subscription", RegistryValues.Nowhere + "/VantageSubscription.xml")
+            .Set(Microsoft.Win32.Registry.LocalMachine, RegistryValues.CloudLinks, "Packages", RegistryValues.Nowhere)
+            .Set(Microsoft.Win32.Registry.LocalMachine, RegistryValues.CloudLinks, "UpeUrlHost", RegistryValues.Nowhere);
+
         public ServiceFixture()
         {
             // the test CA is trusted before the service reads the trusted roots
@@ -106,6 +113,7 @@ namespace Evritra.VantageService.Tests.Support
             {
                 Stop();
             }
+            _cloudLinks.Dispose();
         }
     }
 
