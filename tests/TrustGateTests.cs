@@ -1,8 +1,11 @@
+using System;
 using System.IO;
 using Evritra.Vantage;
 using Evritra.Vantage.Utilities.CVHelper;
 using Evritra.Vantage.Utilities.CVHelper.Validation;
 using Evritra.VantageService.Tests.Support;
+using Mono.Security;
+using Mono.Security.Authenticode;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -44,8 +47,19 @@ namespace Evritra.VantageService.Tests
             var untrusted = ServiceFixture.BuildClient(TestSigning.Untrusted);
             Assert.False(CvHelper.IsAssemblyTrusted(untrusted, out _));
 
-            // a byte changed inside the signed image breaks the signature
+            var stranger = ServiceFixture.BuildClient(TestSigning.Stranger);
+            Assert.False(CvHelper.IsAssemblyTrusted(stranger, out _));
+
+            // a byte changed in the signature itself, the image and the certificates untouched
+            var signature = new PKCS7.SignedData(new PKCS7.ContentInfo(new AuthenticodeDeformatter(signed).Signature).Content).SignerInfo.Signature;
             var bytes = File.ReadAllBytes(signed);
+            var forged = BitConverter.ToString(bytes).IndexOf(BitConverter.ToString(signature), StringComparison.Ordinal) / 3 + 10;
+            bytes[forged] ^= 0xFF;
+            File.WriteAllBytes(signed, bytes);
+            Assert.False(CvHelper.IsAssemblyTrusted(signed, out _));
+
+            // a byte changed inside the signed image breaks the signature
+            bytes[forged] ^= 0xFF;
             bytes[200] ^= 0xFF;
             File.WriteAllBytes(signed, bytes);
             Assert.False(CvHelper.IsAssemblyTrusted(signed, out _));

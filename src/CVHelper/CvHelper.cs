@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Evritra.VantageService.Utilities.RegistryUtil;
+using Mono.Security;
 using Mono.Security.Authenticode;
 
 namespace Evritra.Vantage.Utilities.CVHelper.Validation
@@ -56,6 +57,17 @@ namespace Evritra.Vantage.Utilities.CVHelper.Validation
                 if (signature.SigningCertificate == null || (signature.Reason != 0 && signature.Reason != UntrustedChain))
                 {
                     errorHint = $"no valid Authenticode signature (reason {signature.Reason}): {filePath}";
+                    return false;
+                }
+
+                // Mono also answers reason 6 for a signature that does not verify (it sets the certificate first)
+                var signer = new PKCS7.SignedData(new PKCS7.ContentInfo(signature.Signature).Content).SignerInfo;
+                var attributes = new ASN1(0x31);
+                signer.AuthenticatedAttributes.Cast<ASN1>().ToList().ForEach(attribute => attributes.Add(attribute));
+                var digest = HashAlgorithm.Create(new Oid(signer.HashName).FriendlyName).ComputeHash(attributes.GetBytes());
+                if (!((RSACryptoServiceProvider)signature.SigningCertificate.RSA).VerifyHash(digest, signer.HashName, signer.Signature))
+                {
+                    errorHint = "the Authenticode signature does not verify: " + filePath;
                     return false;
                 }
 

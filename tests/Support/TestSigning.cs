@@ -23,7 +23,7 @@ namespace Evritra.VantageService.Tests.Support
             public RSA Key;
         }
 
-        private static readonly Lazy<Signer> TrustedSigner = new Lazy<Signer>(() =>
+        private static readonly Lazy<Tuple<byte[], RSA>> TrustedCa = new Lazy<Tuple<byte[], RSA>>(() =>
         {
             var ca = CreateCa("CN=Evritra Test", out var caKey);
             var root = new SystemX509.X509Certificate2(ca);
@@ -37,11 +37,16 @@ namespace Evritra.VantageService.Tests.Support
                 store.Remove(root);
                 store.Close();
             };
-            return Issue(ca, caKey, "CN=Vantage Test Signing, O=Evritra");
+            return Tuple.Create(ca, caKey);
         });
+
+        private static readonly Lazy<Signer> TrustedSigner = new Lazy<Signer>(() => Issue(TrustedCa.Value.Item1, TrustedCa.Value.Item2, "CN=Vantage Test Signing, O=Evritra"));
 
         /// <summary>The maker's signer under the trusted test CA.</summary>
         public static Signer Maker => TrustedSigner.Value;
+
+        /// <summary>A signer under the trusted test CA that does not name the maker.</summary>
+        public static Signer Stranger => Issue(TrustedCa.Value.Item1, TrustedCa.Value.Item2, "CN=Vantage Test Signing, O=Other Vendor");
 
         /// <summary>A signer naming the maker under a CA that nobody trusts.</summary>
         public static Signer Untrusted { get; } = Issue(CreateCa("CN=Evritra Untrusted Test", out var key), key, "CN=Vantage Test Signing, O=Evritra");
