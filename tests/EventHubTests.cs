@@ -133,13 +133,6 @@ namespace Evritra.VantageService.Tests
     [Collection("service process")]
     public class EventHubListenTests
     {
-        private const string ListenerSource =
-            "class VantageClient { static void Main(string[] args) { string line; while ((line = System.Console.ReadLine()) != null) " +
-            "System.Console.WriteLine(new Evritra.Vantage.RpcClient(args[0]).MakeRequest(line, p => { System.Console.WriteLine(p); " +
-            "return Evritra.Vantage.RpcCommon.RpcCallbackResult.Continue; })); } }";
-
-        private static readonly Lazy<string> Client = new Lazy<string>(() => ServiceFixture.BuildClient(TestSigning.Maker, ListenerSource));
-
         private readonly ServiceFixture _service;
 
         public EventHubListenTests(ServiceFixture service)
@@ -205,7 +198,8 @@ namespace Evritra.VantageService.Tests
 
             public Listener(ServiceFixture service, params string[] requests)
             {
-                _process = ServiceFixture.Run("mono", Client.Value + " " + service.Endpoint, Path.GetDirectoryName(Client.Value), redirectInput: true);
+                var client = ServiceFixture.ListeningClient.Value;
+                _process = ServiceFixture.Run("mono", client + " " + service.Endpoint, Path.GetDirectoryName(client), redirectInput: true);
                 new Thread(() =>
                 {
                     string line;

@@ -17,6 +17,15 @@ namespace Evritra.VantageService.Tests.Support
             "class VantageClient { static void Main(string[] args) { " +
             "System.Console.Write(new Evritra.Vantage.RpcClient(args[0]).MakeRequest(System.Console.In.ReadToEnd())); } }";
 
+        private const string ListenerSource =
+            "class VantageClient { static void Main(string[] args) { string line; while ((line = System.Console.ReadLine()) != null) " +
+            "System.Console.WriteLine(new Evritra.Vantage.RpcClient(args[0]).MakeRequest(line, p => { System.Console.WriteLine(p); " +
+            "return Evritra.Vantage.RpcCommon.RpcCallbackResult.Continue; })); } }";
+
+        /// <summary>The signed client program that sends each line of its input as a request and writes each
+        /// progress report and response on a line of its own.</summary>
+        public static readonly Lazy<string> ListeningClient = new Lazy<string>(() => BuildClient(TestSigning.Maker, ListenerSource));
+
         public static readonly string OutputFolder = Path.GetDirectoryName(new Uri(typeof(ServiceFixture).Assembly.CodeBase).LocalPath);
 
         public string Endpoint { get; } = "evritra-test-" + Guid.NewGuid().ToString("N");
