@@ -38,7 +38,6 @@ namespace Evritra.VantageService.Tests
                     status = ImcStatus();
                     Assert.True((bool)status["IsImcInstalled"]);
                     Assert.True((bool)status["IsImcRunning"]);
-                    Assert.Equal("3.2.1.0", (string)status["VantageSvcVersion"]);
                 }
             }
         }

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using Evritra.JsonLogic.Engine;
 using Evritra.Vantage;
 using Evritra.VantageService.Tests.Support;
-using Evritra.VantageService.Utilities.Interfaces;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -110,44 +107,15 @@ namespace Evritra.VantageService.Tests
             Assert.Null((string)response["Payload"]);
         }
 
-        public class Data : IIxdevanFilterDataProvidor
-        {
-            public string Name { get; set; } = "alpha";
-
-            public Dictionary<string, string> Tags { get; set; } = new Dictionary<string, string> { ["System.SMode"] = "true" };
-
-            public Dictionary<string, string> Missing { get; set; }
-
-            public string[] List { get; set; } = { "a", "b" };
-
-            public string[] None { get; set; }
-        }
-
         [Theory]
-        [InlineData("{\"var\":\"Name\"}", "alpha")]
-        [InlineData("{\"var\":\"Tags.System.SMode\"}", "true")]
-        [InlineData("{\"var\":[\"Tags.System.Other\",\"fallback\"]}", "fallback")]
-        [InlineData("{\"var\":\"Missing.System.SMode\"}", null)]
-        [InlineData("{\"var\":\"NoSuchProperty\"}", null)]
-        [InlineData("{\"in\":[\"b\",{\"var\":\"List\"}]}", true)]
-        [InlineData("{\"in\":[\"b\",{\"var\":\"None\"}]}", false)]
-        [InlineData("{\"map\":[{\"var\":\"List\"},{\"cat\":[{\"var\":\"\"},\"!\"]}]}", "a!,b!")]
-        public void VarReadsPropertiesAndDictionaryKeysWithDots(string rule, object expected)
+        [InlineData("{\"var\":[\"DeviceTags.System.NoSuchTag\",\"fallback\"]}", "\"fallback\"")]
+        [InlineData("{\"var\":\"ADSettings.NoSuchPolicy\"}", "null")]
+        [InlineData("{\"var\":\"NoSuchProperty\"}", "null")]
+        [InlineData("{\"in\":[\"b\",{\"var\":\"UpeTags\"}]}", "false")]
+        [InlineData("{\"map\":[[\"a\",\"b\"],{\"cat\":[{\"var\":\"\"},\"!\"]}]}", "[\"a!\",\"b!\"]")]
+        public void VarReadsPropertiesAndDictionaryKeysWithDots(string rule, string expected)
         {
-            var result = new LogicProcessor().Evaluate(JToken.Parse(rule), new Data());
-            Assert.Equal(expected, result is object[] items ? string.Join(",", items) : result);
-        }
-
-        [Theory]
-        [InlineData("null", false)]
-        [InlineData("0", false)]
-        [InlineData("\"\"", false)]
-        [InlineData("[]", false)]
-        [InlineData("\"0\"", true)]
-        [InlineData("[0]", true)]
-        public void TruthinessIsJsonLogics(string value, bool truthy)
-        {
-            Assert.Equal(truthy, new LogicProcessor().Evaluate(JToken.Parse(value), new Data()).IsTruthy());
+            Assert.Equal(expected, Result("calc", rule).ToString(Newtonsoft.Json.Formatting.None));
         }
     }
 

@@ -128,9 +128,11 @@ namespace Evritra.VantageService.Tests
         [Fact]
         public void MachineInformationIsWrittenAtStartAsAnswered()
         {
+            var file = Path.Combine(VantageConfigUtil.ConfigurationRoot, "Shared", "MachineInformation.xml");
             _service.Stop();
+            File.Delete(file);
             _service.Start();
-            var written = XDocument.Load(Path.Combine(VantageConfigUtil.ConfigurationRoot, "Shared", "MachineInformation.xml")).Root;
+            var written = XDocument.Load(file).Root;
             Assert.Equal("20AB0001US", written.Element("Bios").Element("Mtm").Value);
             var answered = Payload("SystemInformation.Machine", "Get-MachineInformation");
             Assert.Equal(written.Element("DeviceId").Value, (string)answered["deviceId"]);

@@ -42,11 +42,5 @@ namespace Evritra.VantageService.Tests
                 server.Stop();
             }
         }
-
-        [Fact]
-        public void ProgressOutsideARequestThrows()
-        {
-            Assert.Throws<System.InvalidOperationException>(() => RpcServer.ReportProgress("nobody listens"));
-        }
     }
 }

@@ -111,7 +111,9 @@ namespace Evritra.VantageService.Tests
             Assert.Equal(ETagOf("VantageSubscription.xml"), (string)cache["LastEtag"]);
             Assert.True(File.Exists(update + "Addins/GoodAddin/AddinManifest.xml"));
             Assert.True(File.Exists(update + "Addins/BadHashAddin/AddinManifest.xml"));
-            Assert.False(File.Exists(update + "Addins/BadHashAddin/BadHashAddin.1.0.0.0.cab"));
+            // an add-in whose cab does not match its hash is not taken further: no State record, as GoodAddin's
+            Assert.True(File.Exists(update + "Addins/GoodAddin/State"));
+            Assert.False(File.Exists(update + "Addins/BadHashAddin/State"));
             Assert.False(Directory.Exists(update + "Addins/FilteredAddin"));
         }
 

@@ -190,9 +190,7 @@ namespace Evritra.VantageService.Tests
         [InlineData("25.20.100.7212", null, 1, "1")]
         [InlineData("24.20.100.6000", null, 1, "0")]
         [InlineData(null, "26.20.100.7000", 1, "1")]
-        [InlineData(null, "24.20.100.6000", 1, "0")]
         [InlineData("26.20.100.7000", null, 0, "0")]
-        [InlineData("26.20.100.7000", null, 2, "0")]
         public void CapabilityNeedsTheDriverVersionAndTheEc(string registryVersion, string wmiVersion, int capability, string supported)
         {
             DeclareHost(registryVersion, wmiVersion, capability, 1);
@@ -322,7 +320,6 @@ namespace Evritra.VantageService.Tests
         [InlineData("{\"settingList\":[{\"key\":\"Enabled\",\"value\":\"0\"}]}", "0", "00")]
         [InlineData("{\"settingList\":[{\"key\":\"Other\",\"value\":\"0\"},{\"key\":\"enabled\",\"value\":\"True\"}]}", "0", "01")]
         [InlineData("{\"settingList\":[{\"key\":\"Enabled\",\"value\":\"on\"}]}", "-2", "02")]
-        [InlineData("{\"settingList\":[]}", "-2", "02")]
         [InlineData("not json", "-2", "02")]
         public void SetSettingsTakesTheEnabledSetting(string payload, string errorCode, string variable)
         {

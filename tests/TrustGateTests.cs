@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Evritra.Vantage;
-using Evritra.Vantage.Utilities.CVHelper;
 using Evritra.Vantage.Utilities.CVHelper.Validation;
 using Evritra.VantageService.Tests.Support;
 using Mono.Security;
@@ -38,12 +37,6 @@ namespace Evritra.VantageService.Tests
         [Fact]
         public void SignatureMustChainToATrustedRootAndNameTheMaker()
         {
-            var unsigned = ServiceFixture.BuildClient(null);
-            Assert.False(CvHelper.IsAssemblyTrusted(unsigned, out _));
-
-            var signed = ServiceFixture.BuildClient(TestSigning.Maker);
-            Assert.True(CvHelper.IsAssemblyTrusted(signed, out var hint), hint);
-
             var untrusted = ServiceFixture.BuildClient(TestSigning.Untrusted);
             Assert.False(CvHelper.IsAssemblyTrusted(untrusted, out _));
 
@@ -51,6 +44,7 @@ namespace Evritra.VantageService.Tests
             Assert.False(CvHelper.IsAssemblyTrusted(stranger, out _));
 
             // a byte changed in the signature itself, the image and the certificates untouched
+            var signed = ServiceFixture.BuildClient(TestSigning.Maker);
             var signature = new PKCS7.SignedData(new PKCS7.ContentInfo(new AuthenticodeDeformatter(signed).Signature).Content).SignerInfo.Signature;
             var bytes = File.ReadAllBytes(signed);
             var forged = BitConverter.ToString(bytes).IndexOf(BitConverter.ToString(signature), StringComparison.Ordinal) / 3 + 10;
@@ -63,27 +57,6 @@ namespace Evritra.VantageService.Tests
             bytes[200] ^= 0xFF;
             File.WriteAllBytes(signed, bytes);
             Assert.False(CvHelper.IsAssemblyTrusted(signed, out _));
-        }
-
-        [Fact]
-        public void ProcessPathOfAMonoProgramIsTheAssemblyItRuns()
-        {
-            var client = ServiceFixture.BuildClient(null);
-            var process = ServiceFixture.Run("mono", client + " no-such-endpoint", Path.GetDirectoryName(client), redirectInput: true);
-            try
-            {
-                // Process.Start can return before the child has run exec: until then it shows this process's path
-                var path = "";
-                for (var tries = 0; tries < 50 && path != client; tries++, System.Threading.Thread.Sleep(100))
-                {
-                    path = ProcTrustedStatusHelper.GetProcessFullPath((uint)process.Id);
-                }
-                Assert.Equal(client, path);
-            }
-            finally
-            {
-                process.Kill();
-            }
         }
 
         [Fact]

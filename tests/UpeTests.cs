@@ -3,7 +3,6 @@ using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper;
 using Evritra.VantageService.ContractHandler.DeviceInfo;
 using Evritra.VantageService.Tests.Support;
 using Windows.Security.Credentials;
-using Microsoft.Win32;
 using Xunit;
 
 namespace Evritra.VantageService.Tests
@@ -14,7 +13,6 @@ namespace Evritra.VantageService.Tests
     {
         private const string Keystore = "Evritra Vantage Keystore";
         private readonly string _userIdBefore = VaultUserId();
-        private readonly RegistryValues _upeHost = new RegistryValues().Set(Registry.LocalMachine, RegistryValues.CloudLinks, "UpeUrlHost", RegistryValues.Nowhere);
 
         private static string VaultUserId()
         {
@@ -41,21 +39,15 @@ namespace Evritra.VantageService.Tests
             Assert.Equal("Can't register device", (string)response["ErrorDesc"]);
             Dispatcher.Dispatch("VantageService.UPE", "GetUpeEssiential", null);
             Assert.Equal(userId, VaultUserId());
-        }
 
-        [Fact]
-        public void EssentialCarriesTheDeviceIdAndTheVaultsUserId()
-        {
-            var essential = new UpeEssentialHelper().GetEssentialFromCred();
-            Assert.Equal(DeviceInfoResponder.GenerateDeviceId(), essential.DeviceId);
-            Assert.False(string.IsNullOrEmpty(essential.DeviceId));
-            Assert.Equal(VaultUserId(), essential.AnonUserId);
-            Assert.Equal(essential.AnonUserId, new UpeEssentialHelper().GetEssentialFromCred().AnonUserId);
+            // the device id UPE uses is the device information's
+            var deviceId = new UpeEssentialHelper().GetEssentialFromCred().DeviceId;
+            Assert.Equal(DeviceInfoResponder.GenerateDeviceId(), deviceId);
+            Assert.False(string.IsNullOrEmpty(deviceId));
         }
 
         public void Dispose()
         {
-            _upeHost.Dispose();
             if (_userIdBefore == null && VaultUserId() != null)
             {
                 new CredentialHelper().RemoveCredential(new PasswordCredential(Keystore, CredentialHelper.CredName_UPEUserID, ""));

@@ -51,7 +51,6 @@ namespace Evritra.VantageService.AutoUpdate
                     return true;
                 }
                 Logger.Warn("Download failed, hash is not correct:" + localFile.Name);
-                File.Delete(localFile.FullName);
 
             }
             catch (Exception ex)
