@@ -1,5 +1,5 @@
 // Stand-in for the maker's download and UPE hosts (the cloud in CloudLinks): a small HTTP file server on 127.0.0.1.
-// Usage: mono Evritra.Vantage.CloudServer.exe FOLDER [PORT]   (PORT 0 or absent: a free port)
+// Usage: mono Evritra.Vantage.CloudServer.exe FOLDER   (it listens on a free port)
 // Its first line of output is its base URL, e.g. http://127.0.0.1:PORT. GET answers a file of FOLDER with an ETag
 // (SHA-256 of its content) and Last-Modified, 304 when If-None-Match names that ETag, 404 when there is no such file.
 using System;
@@ -18,15 +18,11 @@ namespace Evritra.Vantage.CloudServer
         {
             if (args.Length < 1 || !Directory.Exists(args[0]))
             {
-                Console.Error.WriteLine("usage: Evritra.Vantage.CloudServer FOLDER [PORT]");
+                Console.Error.WriteLine("usage: Evritra.Vantage.CloudServer FOLDER");
                 return 2;
             }
             var root = Path.GetFullPath(args[0]).TrimEnd('/') + "/";
-            var port = args.Length > 1 ? int.Parse(args[1]) : 0;
-            if (port == 0)
-            {
-                port = FreePort();
-            }
+            var port = FreePort();
 
             var baseUrl = $"http://127.0.0.1:{port}";
             var listener = new HttpListener();
@@ -82,7 +78,7 @@ namespace Evritra.Vantage.CloudServer
                 response.Headers["Last-Modified"] = File.GetLastWriteTimeUtc(path).ToString("R");
 
                 var ifNoneMatch = request.Headers["If-None-Match"];
-                if (ifNoneMatch != null && ifNoneMatch.Split(',').Select(t => t.Trim()).Any(t => t == etag || t == "*"))
+                if (ifNoneMatch != null && ifNoneMatch.Split(',').Any(t => t.Trim() == etag))
                 {
                     response.StatusCode = 304;
                     return;

@@ -15,13 +15,8 @@ namespace Microsoft.Diagnostics.Tracing.Session
         private readonly ManualResetEvent _stopped = new ManualResetEvent(false);
         private ETWTraceEventSource _source;
 
-        /// <summary>A real-time session (fileName null) named sessionName.</summary>
-        public TraceEventSession(string sessionName, string fileName)
-        {
-            SessionName = sessionName;
-        }
-
-        internal string SessionName { get; }
+        /// <summary>A real-time session (fileName null); its name is not kept.</summary>
+        public TraceEventSession(string sessionName, string fileName) { }
 
         internal KernelTraceEventParser.Keywords KernelKeywords { get; private set; }
 

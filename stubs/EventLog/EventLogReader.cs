@@ -158,7 +158,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         public bool Enabled
         {
-            get { return _poller.IsRunning; }
             set
             {
                 if (value) Start(); else Stop();

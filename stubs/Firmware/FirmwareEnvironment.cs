@@ -38,7 +38,7 @@ namespace Evritra.Vantage.Dependency
             }
         }
 
-        /// <summary>Creates or writes the variable and returns true; an empty value deletes it, as on Windows.</summary>
+        /// <summary>Creates or writes the variable and returns true.</summary>
         public static bool SetVariable(string name, string vendorGuid, byte[] value)
         {
             if (string.IsNullOrEmpty(name) || !TryVendorKey(vendorGuid, out var vendor))
@@ -53,14 +53,7 @@ namespace Evritra.Vantage.Dependency
                     variables = new Dictionary<string, string>();
                     store[vendor] = variables;
                 }
-                if (value == null || value.Length == 0)
-                {
-                    variables.Remove(name);
-                }
-                else
-                {
-                    variables[name] = BitConverter.ToString(value).Replace("-", "");
-                }
+                variables[name] = BitConverter.ToString(value).Replace("-", "");
                 File.WriteAllText(HostState.PathOf("uefi.json"), JsonConvert.SerializeObject(store, Formatting.Indented));
                 return true;
             }

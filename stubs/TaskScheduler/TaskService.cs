@@ -1,7 +1,7 @@
 // Stand-in for Task Scheduler (Microsoft.Win32.TaskScheduler): folders and registered tasks kept in tasks.json
 // under HostState.Root; NextRunTime is computed from the triggers; no action is ever run.
 // {"Folders":["\\Evritra","\\Evritra\\Vantage"],
-//  "Tasks":{"\\Evritra\\Vantage\\Name":{"Description":"...","Actions":[{"Path":"...","Arguments":"...","WorkingDirectory":null}],
+//  "Tasks":{"\\Evritra\\Vantage\\Name":{"Description":"...","Actions":[{"Path":"...","Arguments":"..."}],
 //           "Triggers":[{"Type":"Time","StartBoundary":"2030-01-01T08:00:00"},{"Type":"Daily","StartBoundary":"...","DaysInterval":1}]}}}
 // Paths are backslash-separated from the root folder "\" (always present) and case-insensitive, as in Task Scheduler.
 using System;
@@ -11,6 +11,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Evritra.Vantage.Stubs;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Win32.TaskScheduler
 {
@@ -21,29 +22,26 @@ namespace Microsoft.Win32.TaskScheduler
         internal sealed class Store
         {
             public List<string> Folders { get; set; } = new List<string>();
-            public Dictionary<string, TaskRecord> Tasks { get; set; } = new Dictionary<string, TaskRecord>();
+            public Dictionary<string, TaskDefinition> Tasks { get; set; } = new Dictionary<string, TaskDefinition>();
         }
 
-        internal sealed class TaskRecord
+        /// <summary>A trigger in tasks.json: its Type ("Time" or "Daily"), StartBoundary and, when Daily, DaysInterval.</summary>
+        internal sealed class TriggerJson : JsonConverter<Trigger>
         {
-            public string Description { get; set; }
-            public List<ActionRecord> Actions { get; set; } = new List<ActionRecord>();
-            public List<TriggerRecord> Triggers { get; set; } = new List<TriggerRecord>();
-        }
+            public override void WriteJson(JsonWriter writer, Trigger value, JsonSerializer serializer)
+            {
+                var daily = value as DailyTrigger;
+                var json = new JObject { ["Type"] = daily == null ? "Time" : "Daily", ["StartBoundary"] = value.StartBoundary };
+                if (daily != null) json["DaysInterval"] = daily.DaysInterval;
+                json.WriteTo(writer);
+            }
 
-        internal sealed class ActionRecord
-        {
-            public string Path { get; set; }
-            public string Arguments { get; set; }
-            public string WorkingDirectory { get; set; }
-        }
-
-        internal sealed class TriggerRecord
-        {
-            public string Type { get; set; }
-            public DateTime StartBoundary { get; set; }
-            [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-            public short? DaysInterval { get; set; }
+            public override Trigger ReadJson(JsonReader reader, Type objectType, Trigger existingValue, bool hasExistingValue, JsonSerializer serializer)
+            {
+                var json = JObject.Load(reader);
+                var start = json.Value<DateTime>("StartBoundary");
+                return json.Value<string>("Type") == "Daily" ? new DailyTrigger(json.Value<short?>("DaysInterval") ?? 1) { StartBoundary = start } : (Trigger)new TimeTrigger(start);
+            }
         }
 
         /// <summary>Reads the store, lets change alter it, and writes it back when change returns true.</summary>
@@ -54,7 +52,7 @@ namespace Microsoft.Win32.TaskScheduler
                 var path = HostState.PathOf("tasks.json");
                 var store = (File.Exists(path) ? JsonConvert.DeserializeObject<Store>(File.ReadAllText(path)) : null) ?? new Store();
                 store.Folders = store.Folders ?? new List<string>();
-                store.Tasks = new Dictionary<string, TaskRecord>(store.Tasks ?? new Dictionary<string, TaskRecord>(), StringComparer.OrdinalIgnoreCase);
+                store.Tasks = new Dictionary<string, TaskDefinition>(store.Tasks ?? new Dictionary<string, TaskDefinition>(), StringComparer.OrdinalIgnoreCase);
                 var (changed, result) = change(store);
                 if (changed) File.WriteAllText(path, JsonConvert.SerializeObject(store, Formatting.Indented));
                 return result;
@@ -73,35 +71,6 @@ namespace Microsoft.Win32.TaskScheduler
         {
             path = Normalize(path);
             return path == "\\" ? path : store.Folders.FirstOrDefault(f => string.Equals(Normalize(f), path, StringComparison.OrdinalIgnoreCase));
-        }
-
-        internal static TaskRecord ToRecord(TaskDefinition definition)
-        {
-            return new TaskRecord
-            {
-                Description = definition.RegistrationInfo.Description,
-                Actions = definition.Actions.Items.Select(a => new ActionRecord { Path = a.Path, Arguments = a.Arguments, WorkingDirectory = a.WorkingDirectory }).ToList(),
-                Triggers = definition.Triggers.Items.Select(t => new TriggerRecord
-                {
-                    Type = t is DailyTrigger ? "Daily" : "Time",
-                    StartBoundary = t.StartBoundary,
-                    DaysInterval = (t as DailyTrigger)?.DaysInterval,
-                }).ToList(),
-            };
-        }
-
-        internal static TaskDefinition ToDefinition(TaskRecord record)
-        {
-            var definition = new TaskDefinition();
-            definition.RegistrationInfo.Description = record.Description;
-            foreach (var a in record.Actions ?? new List<ActionRecord>()) definition.Actions.Add(new ExecAction(a.Path, a.Arguments, a.WorkingDirectory));
-            foreach (var t in record.Triggers ?? new List<TriggerRecord>())
-            {
-                Trigger trigger = t.Type == "Daily" ? (Trigger)new DailyTrigger(t.DaysInterval ?? 1) : new TimeTrigger(t.StartBoundary);
-                trigger.StartBoundary = t.StartBoundary;
-                definition.Triggers.Add(trigger);
-            }
-            return definition;
         }
     }
 
@@ -126,8 +95,8 @@ namespace Microsoft.Win32.TaskScheduler
         public Task GetTask(string taskPath)
         {
             var path = TaskStore.Normalize(taskPath);
-            var record = TaskStore.Use(store => (false, store.Tasks.TryGetValue(path, out var r) ? r : null));
-            return record == null ? null : new Task(path, TaskStore.ToDefinition(record));
+            var definition = TaskStore.Use(store => (false, store.Tasks.TryGetValue(path, out var d) ? d : null));
+            return definition == null ? null : new Task(path, definition);
         }
 
         public TaskDefinition NewTask() => new TaskDefinition();
@@ -139,38 +108,35 @@ namespace Microsoft.Win32.TaskScheduler
 
         internal TaskFolder(string path) { _path = path; }
 
-        /// <summary>Creates the sub-folder (and the folders above it). When it exists: it is returned, or, when
-        /// exceptionOnExists, COMException ERROR_ALREADY_EXISTS is thrown. The security descriptor is not kept.</summary>
+        /// <summary>Creates the sub-folder (and the folders above it). When it exists, COMException ERROR_ALREADY_EXISTS
+        /// is thrown (callers pass exceptionOnExists true). The security descriptor is not kept.</summary>
         public TaskFolder CreateFolder(string subFolderName, string sddlForm, bool exceptionOnExists)
         {
             var path = TaskStore.Combine(_path, subFolderName);
-            var existed = TaskStore.Use(store =>
+            var created = TaskStore.Use(store =>
             {
-                var found = TaskStore.FindFolder(store, path);
-                if (found != null) return (false, found);
+                if (TaskStore.FindFolder(store, path) != null) return (false, false);
                 var parts = path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 for (var i = 1; i <= parts.Length; i++)
                 {
                     var folder = "\\" + string.Join("\\", parts.Take(i));
                     if (TaskStore.FindFolder(store, folder) == null) store.Folders.Add(folder);
                 }
-                return (true, (string)null);
+                return (true, true);
             });
-            if (existed == null) return new TaskFolder(path);
-            if (exceptionOnExists) throw new COMException("Cannot create a file when that file already exists.", unchecked((int)0x800700B7));
-            return new TaskFolder(existed);
+            if (!created) throw new COMException("Cannot create a file when that file already exists.", unchecked((int)0x800700B7));
+            return new TaskFolder(path);
         }
 
         /// <summary>Registers the definition under the name in this folder, replacing a task of that name.</summary>
         public Task RegisterTaskDefinition(string path, TaskDefinition definition)
         {
             var taskPath = TaskStore.Combine(_path, path);
-            var record = TaskStore.ToRecord(definition);
-            TaskStore.Use(store => { store.Tasks[taskPath] = record; return (true, 0); });
-            return new Task(taskPath, TaskStore.ToDefinition(record));
+            TaskStore.Use(store => { store.Tasks[taskPath] = definition; return (true, 0); });
+            return new Task(taskPath, definition);
         }
 
-        /// <summary>Deletes the task; when it is absent, FileNotFoundException if exceptionOnNotExists.</summary>
+        /// <summary>Deletes the task; when it is absent, FileNotFoundException (callers pass exceptionOnNotExists true).</summary>
         public void DeleteTask(string name, bool exceptionOnNotExists)
         {
             var taskPath = TaskStore.Combine(_path, name);
@@ -179,7 +145,7 @@ namespace Microsoft.Win32.TaskScheduler
                 var gone = store.Tasks.Remove(taskPath);
                 return (gone, gone);
             });
-            if (!removed && exceptionOnNotExists) throw new FileNotFoundException("The system cannot find the file specified.", taskPath);
+            if (!removed) throw new FileNotFoundException("The system cannot find the file specified.", taskPath);
         }
 
         public void Dispose() { }
@@ -202,10 +168,10 @@ namespace Microsoft.Win32.TaskScheduler
         {
             get
             {
-                var record = TaskStore.Use(store => (false, store.Tasks.TryGetValue(_path, out var r) ? r : null));
-                if (record == null) return DateTime.MinValue;
+                var definition = TaskStore.Use(store => (false, store.Tasks.TryGetValue(_path, out var d) ? d : null));
+                if (definition == null) return DateTime.MinValue;
                 var now = DateTime.Now;
-                var runs = TaskStore.ToDefinition(record).Triggers.Items.Select(t => t.NextRun(now)).Where(t => t != DateTime.MinValue).ToList();
+                var runs = definition.Triggers.Items.Select(t => t.NextRun(now)).Where(t => t != DateTime.MinValue).ToList();
                 return runs.Count == 0 ? DateTime.MinValue : runs.Min();
             }
         }
@@ -213,11 +179,12 @@ namespace Microsoft.Win32.TaskScheduler
         /// <summary>Registers the changes made to Definition.</summary>
         public void RegisterChanges()
         {
-            var record = TaskStore.ToRecord(Definition);
-            TaskStore.Use(store => { store.Tasks[_path] = record; return (true, 0); });
+            TaskStore.Use(store => { store.Tasks[_path] = Definition; return (true, 0); });
         }
     }
 
+    /// <summary>Kept in tasks.json as its Description, Actions and Triggers.</summary>
+    [JsonObject(MemberSerialization.OptIn)]
     public sealed class TaskDefinition
     {
         internal TaskDefinition() { }
@@ -227,6 +194,15 @@ namespace Microsoft.Win32.TaskScheduler
         public TaskRegistrationInfo RegistrationInfo { get; } = new TaskRegistrationInfo();
 
         public TriggerCollection Triggers { get; } = new TriggerCollection();
+
+        [JsonProperty]
+        private string Description { get => RegistrationInfo.Description; set => RegistrationInfo.Description = value; }
+
+        [JsonProperty("Actions")]
+        private List<ExecAction> ActionItems => Actions.Items;
+
+        [JsonProperty("Triggers", ItemConverterType = typeof(TaskStore.TriggerJson))]
+        private List<Trigger> TriggerItems => Triggers.Items;
     }
 
     public sealed class TaskRegistrationInfo
@@ -253,17 +229,14 @@ namespace Microsoft.Win32.TaskScheduler
 
     public sealed class ExecAction
     {
-        public ExecAction(string path, string arguments = null, string workingDirectory = null)
+        public ExecAction(string path, string arguments = null)
         {
             Path = path;
             Arguments = arguments;
-            WorkingDirectory = workingDirectory;
         }
 
-        public string Path { get; set; }
+        public string Path { get; }
 
-        public string Arguments { get; set; }
-
-        internal string WorkingDirectory { get; }
+        public string Arguments { get; }
     }
 }

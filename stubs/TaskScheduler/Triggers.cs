@@ -29,7 +29,7 @@ namespace Microsoft.Win32.TaskScheduler
     {
         public DailyTrigger(short daysInterval = 1) { DaysInterval = daysInterval; }
 
-        public short DaysInterval { get; set; }
+        public short DaysInterval { get; }
 
         internal override DateTime NextRun(DateTime now)
         {
@@ -37,8 +37,7 @@ namespace Microsoft.Win32.TaskScheduler
             if (start > now) return start;
             var interval = Math.Max((int)DaysInterval, 1);
             var periods = (long)Math.Floor((now - start).TotalDays / interval) + 1;
-            var next = start.AddDays(periods * interval);
-            return next > now ? next : next.AddDays(interval);
+            return start.AddDays(periods * interval);
         }
     }
 

@@ -3,9 +3,9 @@ namespace Windows.ApplicationModel
 {
     public sealed class Package
     {
-        internal Package(string fullName, string familyName)
+        internal Package(string fullName)
         {
-            Id = new PackageId(fullName, familyName);
+            Id = new PackageId(fullName);
         }
 
         public PackageId Id { get; }
@@ -13,14 +13,11 @@ namespace Windows.ApplicationModel
 
     public sealed class PackageId
     {
-        internal PackageId(string fullName, string familyName)
+        internal PackageId(string fullName)
         {
             FullName = fullName;
-            FamilyName = familyName;
         }
 
         public string FullName { get; }
-
-        internal string FamilyName { get; }
     }
 }

@@ -51,7 +51,7 @@ namespace Windows.Management.Deployment
         {
             return Load()
                 .Where(p => string.Equals(p.FamilyName, packageFamilyName, StringComparison.OrdinalIgnoreCase))
-                .Select(p => new Package(p.FullName, p.FamilyName))
+                .Select(p => new Package(p.FullName))
                 .ToList();
         }
 

@@ -11,20 +11,7 @@ namespace Windows.Web.Http
     public enum HttpStatusCode
     {
         None = 0,
-        Ok = 200,
-        Created = 201,
-        Accepted = 202,
-        NoContent = 204,
-        MovedPermanently = 301,
-        Found = 302,
-        NotModified = 304,
-        BadRequest = 400,
         Unauthorized = 401,
-        Forbidden = 403,
-        NotFound = 404,
-        InternalServerError = 500,
-        BadGateway = 502,
-        ServiceUnavailable = 503,
     }
 
     public interface IHttpContent
@@ -32,39 +19,21 @@ namespace Windows.Web.Http
         Task<string> ReadAsStringAsync();
     }
 
-    /// <summary>Content that can be handed on to System.Net.Http.</summary>
-    internal interface INetContent
-    {
-        Net.HttpContent ToNetContent();
-    }
-
-    public sealed class HttpStringContent : IHttpContent, INetContent
+    public sealed class HttpStringContent
     {
         private readonly string _content;
-        private readonly UnicodeEncoding _encoding;
         private readonly string _mediaType;
 
         public HttpStringContent(string content, UnicodeEncoding encoding, string mediaType)
         {
             _content = content ?? throw new ArgumentNullException(nameof(content));
-            _encoding = encoding;
             _mediaType = mediaType;
         }
 
-        public Task<string> ReadAsStringAsync()
+        /// <summary>The content as System.Net.Http sends it, in UTF-8 (UnicodeEncoding's one value).</summary>
+        internal Net.HttpContent ToNetContent()
         {
-            return Task.FromResult(_content);
-        }
-
-        Net.HttpContent INetContent.ToNetContent()
-        {
-            switch (_encoding)
-            {
-                case UnicodeEncoding.Utf8:
-                    return new Net.StringContent(_content, new System.Text.UTF8Encoding(false), _mediaType);
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(_encoding));
-            }
+            return new Net.StringContent(_content, new System.Text.UTF8Encoding(false), _mediaType);
         }
     }
 
@@ -123,11 +92,9 @@ namespace Windows.Web.Http
             return new HttpResponseMessage(response);
         }
 
-        public async Task<HttpResponseMessage> PostAsync(Uri uri, IHttpContent content)
+        public async Task<HttpResponseMessage> PostAsync(Uri uri, HttpStringContent content)
         {
-            var netContent = content as INetContent
-                ?? throw new ArgumentException("This stand-in sends only the content types it defines.", nameof(content));
-            var response = await _client.PostAsync(uri, netContent.ToNetContent()).ConfigureAwait(false);
+            var response = await _client.PostAsync(uri, content.ToNetContent()).ConfigureAwait(false);
             return new HttpResponseMessage(response);
         }
 

@@ -28,12 +28,8 @@ namespace System.Management
 
     public class WqlEventQuery : EventQuery
     {
-        /// <summary>A WQL event query, or just an event class name.</summary>
-        public WqlEventQuery(string queryOrEventClassName)
-            : base(queryOrEventClassName != null && !queryOrEventClassName.TrimStart().StartsWith("select", StringComparison.OrdinalIgnoreCase)
-                ? "select * from " + queryOrEventClassName
-                : queryOrEventClassName)
-        { }
+        /// <summary>A WQL event query (SELECT ...).</summary>
+        public WqlEventQuery(string query) : base(query) { }
     }
 
     public class ManagementEventWatcher
