@@ -180,6 +180,7 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
                     if (sc.Status == ServiceControllerStatus.Running)
                     {
                         SendImcGetStatusRequest();
+                        return true;
                     }
                 }
             }
@@ -187,7 +188,7 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
             {
                 LogUtil.Logger.Info()?.Invoke("Exception while IsImcServiceRunning. Msg: " + e.Message);
             }
-            return true;
+            return false;
         }
 
         private static void SendImcGetStatusRequest()
