@@ -90,7 +90,7 @@ namespace Evritra.VantageService.Tests
         public void SubscriptionUpdateDownloadsApplicableAddinsWhoseHashesMatchUnlessBypassed()
         {
             var subscription = Subscription(ServedAddin("BadHashAddin", null, true) + ServedAddin("FilteredAddin", Linux, false) +
-                ServedAddin("GoodAddin", Windows, false), $"<Service Name=\"VantageService\" Version=\"9.0.0.0\" File=\"Svc.9.0.0.0.exe\" Hash=\"{Sha("svc")}\" />");
+                ServedAddin("GoodAddin", Windows, false) + ServedAddin("InstalledAddin", null, false), $"<Service Name=\"VantageService\" Version=\"9.0.0.0\" File=\"Svc.9.0.0.0.exe\" Hash=\"{Sha("svc")}\" />");
             Put("VantageSubscription.xml", subscription);
             Put("svc/Svc.9.0.0.0.exe", "svc");
             _registry.Set(Registry.LocalMachine, InstalledKey, "DisplayVersion", "3.0.0.0");
@@ -102,7 +102,12 @@ namespace Evritra.VantageService.Tests
             Assert.False(Directory.Exists(update));
 
             _registry.Set(Registry.LocalMachine, ServiceKey, "BypassCV", "0");
-            Restart();
+            // InstalledAddin's version folder already holds, only its manifest is older
+            Restart(prepare: () =>
+            {
+                InstallAddin("InstalledAddin", false);
+                File.WriteAllText(Root + "Addins/InstalledAddin/AddinManifest.xml", "older manifest");
+            });
             Until(() => File.Exists(update + "Svc.9.0.0.0.exe") ? update : null);
             Assert.True(File.Exists(update + "Addins/GoodAddin/GoodAddin.1.0.0.0.cab"));
             Assert.Equal(subscription, File.ReadAllText(update + "subscription.xml.new"));
@@ -115,6 +120,9 @@ namespace Evritra.VantageService.Tests
             Assert.True(File.Exists(update + "Addins/GoodAddin/State"));
             Assert.False(File.Exists(update + "Addins/BadHashAddin/State"));
             Assert.False(Directory.Exists(update + "Addins/FilteredAddin"));
+            // with its folder in place, only its manifest is downloaded and it is ready to install
+            Assert.Equal("ready", File.ReadAllText(update + "Addins/InstalledAddin/State"));
+            Assert.False(File.Exists(update + "Addins/InstalledAddin/InstalledAddin.1.0.0.0.cab"));
         }
 
         [Fact]
@@ -249,7 +257,7 @@ namespace Evritra.VantageService.Tests
             {
                 File.Delete(Root + file);
             }
-            foreach (var folder in new[] { "Update", "Addins/GoodAddin", "Addins/BadAddin" }.Select(f => Root + f).Where(Directory.Exists))
+            foreach (var folder in new[] { "Update", "Addins/GoodAddin", "Addins/BadAddin", "Addins/InstalledAddin" }.Select(f => Root + f).Where(Directory.Exists))
             {
                 Directory.Delete(folder, true);
             }

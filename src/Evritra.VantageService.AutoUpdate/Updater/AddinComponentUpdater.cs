@@ -114,6 +114,12 @@ namespace Evritra.VantageService.AutoUpdate.Updater
             UpdateMaintainRecord("extracting");
             var destinationPath = AddinFolder + "\\" + _updateComponentInfo.Name + "\\" + _updateComponentInfo.Version + "\\";
 
+            // the add-in folder of this version already holds, so no cab was downloaded
+            if (ValidateAddin(destinationPath))
+            {
+                return true;
+            }
+
             if (!ExtractPackage(_addinCabSavePath, destinationPath))
             {
                 Logger.Warn("Failed to Extract the cab file");
