@@ -84,6 +84,8 @@ namespace Evritra.VantageService.Tests
             var kept = Until(() => File.GetLastWriteTimeUtc(config) > written ? JObject.Parse(File.ReadAllText(config)) : null);
             Assert.Equal(choices, kept["Choiceses"]);
             Assert.Equal(saved["CurrentConfiguration"], kept["CurrentConfiguration"]);
+            // the refused copy's entity tag is not kept, so the next request fetches the served copy again
+            Assert.Equal((string)saved["Etag"], (string)kept["Etag"]);
         }
 
         [Fact]
@@ -126,13 +128,19 @@ namespace Evritra.VantageService.Tests
         }
 
         [Fact]
-        public void CachedSubscriptionServesWhenTheCloudAnswersNotModified()
+        public void CachedSubscriptionServesWhenTheCloudAnswersNotModifiedOrUntrusted()
         {
             Put("VantageSubscription.xml", Subscription(""));
             var cached = Subscription("<Addin Name=\"CachedAddin\" />");
             var etag = new JObject { ["LastEtag"] = ETagOf("VantageSubscription.xml"), ["CacheResource"] = cached };
             Restart(prepare: () => File.WriteAllText(Root + "etag.json", etag.ToString()));
             Assert.Equal(cached, Until(() => File.ReadAllText(Root + "Update/subscription.xml.new")));
+
+            // a served copy that is not trusted leaves the cache and its entity tag as they were
+            Put("VantageSubscription.xml", Subscription("").Replace("Addins", "AddinS"));
+            Restart(clean: false, prepare: () => File.Delete(Root + "Update/subscription.xml.new"));
+            Assert.Equal(cached, Until(() => File.ReadAllText(Root + "Update/subscription.xml.new")));
+            Assert.Equal((string)etag["LastEtag"], (string)JObject.Parse(File.ReadAllText(Root + "etag.json"))["LastEtag"]);
         }
 
         [Fact]

@@ -84,8 +84,6 @@ namespace Evritra.VantageService.AutoUpdate
 
                 using (var httpResponse = (HttpWebResponse)httpReq.GetResponse())
                 {
-                    lastEtag = httpResponse.GetResponseHeader("ETag");
-                    lastUpdateTime = string.IsNullOrEmpty(lastEtag) ? null : httpResponse.GetResponseHeader("Last-Modified");
                     using (var stream = httpResponse.GetResponseStream())
                     {
                         if (stream == null)
@@ -102,6 +100,8 @@ namespace Evritra.VantageService.AutoUpdate
                         }
 
                         xmlResult = xmlDoc.InnerXml;
+                        lastEtag = httpResponse.GetResponseHeader("ETag");
+                        lastUpdateTime = string.IsNullOrEmpty(lastEtag) ? null : httpResponse.GetResponseHeader("Last-Modified");
                     }
                 }
             }

@@ -159,9 +159,6 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
-                    _lastEtag = response.GetResponseHeader("ETag");
-                    _lastUpdateTime = string.IsNullOrEmpty(_lastEtag) ? null : response.GetResponseHeader("Last-Modified");
-
                     using (var content = response.GetResponseStream())
                     {
                         if (content == null)
@@ -176,6 +173,8 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
                             throw new Exception("the document is not trusted, " + error);
                         }
                         fetchedStr = cdoc.InnerXml;
+                        _lastEtag = response.GetResponseHeader("ETag");
+                        _lastUpdateTime = string.IsNullOrEmpty(_lastEtag) ? null : response.GetResponseHeader("Last-Modified");
                     }
                 }
 
