@@ -21,17 +21,17 @@ namespace Evritra.VantageService.Addin
 			    }
 
 				var addinPackage = Utilities.SerializeUtil.Serialization<PackageMetadata>.FromXml(metadataXml);
-				var crupted = true;
+				var allFilesValid = true;
 				foreach (var assembly in addinPackage.Assemblies)
 				{
 				    if (!CvHelper.CheckFileHash(
 				        destinationPath + "\\" + assembly.Name, assembly.Hash))
 				    {
 				        Logger.Warn($"File crupted :{destinationPath}\\{assembly.Name}");
-				        crupted = false;
+				        allFilesValid = false;
 				    }
 				}
-				return crupted;
+				return allFilesValid;
 			}
 			catch (Exception exp)
 			{

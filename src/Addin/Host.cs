@@ -101,11 +101,11 @@ namespace Evritra.VantageService.Addin
 			_endpoint = Guid.NewGuid().ToString("N");
 			var argument = string.Format("{0} {1} {2} {3} {4}", addin.Name, assemblyFilePath, _endpoint, Process.GetCurrentProcess().Id, ServiceRunningSignal.SignalId);
 
-			var addinRuningSignal = new EventWaitHandleSecurity();
+			var signalSecurity = new EventWaitHandleSecurity();
 			var accessRule = new EventWaitHandleAccessRule(GetUserName(addin), EventWaitHandleRights.Modify, AccessControlType.Allow);
-			addinRuningSignal.AddAccessRule(accessRule);
+			signalSecurity.AddAccessRule(accessRule);
 			
-			using (var es = new EventWaitHandle(false, EventResetMode.ManualReset, $"Global\\Evritra.Vantage.AddinHost:{_endpoint}", out var createdNew, addinRuningSignal))
+			using (var addinRunningSignal = new EventWaitHandle(false, EventResetMode.ManualReset, $"Global\\Evritra.Vantage.AddinHost:{_endpoint}", out var createdNew, signalSecurity))
 			{
 				using (var processLaucher = new ProcessLauncher())
 				{
@@ -113,7 +113,7 @@ namespace Evritra.VantageService.Addin
 						? System.Diagnostics.Process.Start(addinHostPath, argument)
 						: processLaucher.LaunchUserProcess(addinHostPath, argument, null);
 
-					es.WaitOne(TimeSpan.FromSeconds(30));
+					addinRunningSignal.WaitOne(TimeSpan.FromSeconds(30));
 				}
 			}
 		}
@@ -142,10 +142,10 @@ namespace Evritra.VantageService.Addin
 
 		public static string GetAddinNameByPid(uint pid)
 		{
-			foreach (var i in AddinHostMap)
+			foreach (var entry in AddinHostMap)
 			{
-				if (i.Value._process.Id==pid)
-					return i.Value._name;
+				if (entry.Value._process.Id==pid)
+					return entry.Value._name;
 			}
 			return null;
 		}

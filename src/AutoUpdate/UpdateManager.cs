@@ -86,9 +86,9 @@ namespace Evritra.VantageService.AutoUpdate
 
                 if (!SaveCache(NewSubscriptionFilePath, subscription))
                     return;
-                var subscriptionXml = VantageSubscription.FromXml(subscription);
-                bool addinIsUpdated = TryUpdateAddins(subscriptionXml.Addins);
-                bool serviceIsUpdated = TryUpdateService(subscriptionXml.Service);
+                var vantageSubscription = VantageSubscription.FromXml(subscription);
+                bool addinIsUpdated = TryUpdateAddins(vantageSubscription.Addins);
+                bool serviceIsUpdated = TryUpdateService(vantageSubscription.Service);
                 if (!addinIsUpdated && !serviceIsUpdated)
                     return;
                 // Addin should only be updated when service doesn't need an update.

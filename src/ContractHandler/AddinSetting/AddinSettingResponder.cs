@@ -21,25 +21,22 @@ namespace Evritra.VantageService.ContractHandler.AddinSetting
 
             try
             {
-                var responsePayload = SerializeUtil.Serialization<LocalSetting>.FromJson(payload);
+                var setting = SerializeUtil.Serialization<LocalSetting>.FromJson(payload);
                 switch (command)
                 {
                     case "ReadSetting":
-                        string readSettingValue = LocalSettingsDb.ReadSetting(responsePayload);
-                        responsePayload.Value = readSettingValue;
-                        res.Payload = responsePayload.ToJson();
+                        setting.Value = LocalSettingsDb.ReadSetting(setting);
+                        res.Payload = setting.ToJson();
                         break;
 
                     case "WriteSetting":
-                        bool b = LocalSettingsDb.WriteSetting(responsePayload);
-                        res.Payload = b.ToString();
+                        res.Payload = LocalSettingsDb.WriteSetting(setting).ToString();
                         break;
 
                     case "ReadAllSettings":
-                        Dictionary<string, string> dic = LocalSettingsDb.ReadAllSettings(responsePayload);
                         var localSettings = new Evritra.VantageService.Utilities.Contract.LocalConfig.LocalSettings()
                         {
-                            AllSettings = dic
+                            AllSettings = LocalSettingsDb.ReadAllSettings(setting)
                         };
                         res.Payload = localSettings.ToJson();
                         break;

@@ -196,11 +196,11 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
             try
             {
                 LogUtil.Logger.Info("Start sending ImController.Get-Status request to IMC");
-                var c = new ContractRequest()
+                var request = new ContractRequest()
                 {
                     Name = "ImController"
                 };
-                c.Command = new ContractCommandRequest()
+                request.Command = new ContractCommandRequest()
                 {
                     Name = "Get-Status",
                     Parameter = string.Empty,
@@ -208,7 +208,7 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
                 };
 
                 var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5));
-                var brokerResp = Vantage.ImClient.ContractRequestAgent.InvokeContract(c, null, () =>
+                var brokerResp = Vantage.ImClient.ContractRequestAgent.InvokeContract(request, null, () =>
                    {
                        cts.Token.ThrowIfCancellationRequested();
                    });

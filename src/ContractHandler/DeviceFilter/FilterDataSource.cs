@@ -105,7 +105,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter
                         return string.Empty;
                     }
                     var manifestText = File.ReadAllText(fullManifestPath);
-                    return ((UpdateComponent)AddinManifest.FromXml(manifestText)).Version;
+                    return AddinManifest.FromXml(manifestText).Version;
                 }
                 catch (Exception ex)
                 {

@@ -61,8 +61,7 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
 
         static void Process_Monitor(List<Player> playerList, EventHandler exitedEvent)
         {
-            var newList = playerList.ToList();
-            foreach (Player player in newList)
+            foreach (Player player in playerList.ToList())
             {
                 ExitedEvent(player, exitedEvent);
             }
@@ -80,8 +79,8 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                     {
                         if (p.ProcessName.ToLower() == process_name)
                         {
-                            Player p1 = CurrentOpenPlayerList.Where(x => x.Name.ToLower() == player.Name.Trim().ToLower()).FirstOrDefault();
-                            if (p1 == null)
+                            Player openPlayer = CurrentOpenPlayerList.Where(x => x.Name.ToLower() == player.Name.Trim().ToLower()).FirstOrDefault();
+                            if (openPlayer == null)
                             {
                                 CurrentOpenPlayerList.Add(player);
                                 p.EnableRaisingEvents = true;

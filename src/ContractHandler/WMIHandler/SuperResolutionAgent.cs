@@ -233,12 +233,12 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
         {
             try
             {
-                List<Player> playerList = FilterList();
+                List<Player> openPlayerList = FilterList();
                 List<Player> supportPlayerList = PlayerList.Where(x => x.IsSupport == true)?.ToList();
-                Player player = playerList.FirstOrDefault();
+                Player player = openPlayerList.FirstOrDefault();
                 Player findPlayer = supportPlayerList.FirstOrDefault(x => player != null && x.Name.ToLower() == player.Name.ToLower());
 
-                if (playerList != null && playerList.Count == 1)
+                if (openPlayerList != null && openPlayerList.Count == 1)
                 {
                     if (findPlayer != null && supportPlayerList != null && supportPlayerList.Where(x => x.Name.Trim().ToLower() == findPlayer.Name.ToLower()).Count() > 0)
                     {
@@ -484,8 +484,7 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
             try
             {
                 DataShield data = new DataShield();
-                Settings seting = new Settings() { Enabled = enable ? 1 : 0};
-                data.SettingList = seting;
+                data.SettingList = new Settings() { Enabled = enable ? 1 : 0};
                 string infos = JsonConvert.SerializeObject(data);
                 using (StreamWriter sw = new StreamWriter(GetDataFileName(), false))
                 {
@@ -504,8 +503,7 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
         private string GetDataFileName()
         {
             string cmnAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string filePath = Path.Combine(Path.Combine(cmnAppData, @"Evritra\Vantage"), fileName);
-            return filePath;
+            return Path.Combine(Path.Combine(cmnAppData, @"Evritra\Vantage"), fileName);
         }
 
         private string GetInstalledAppVersion(string name)

@@ -99,8 +99,7 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
                         if (!_lastCfgFilePath.Equals(cfgFilePath))
                         {
                             _lastCfgFilePath = cfgFilePath;
-                            var fileCfg = System.IO.File.ReadAllText(cfgFilePath);
-                            _cachedConfig = SelfSelectConfig.FromJson(fileCfg);
+                            _cachedConfig = SelfSelectConfig.FromJson(System.IO.File.ReadAllText(cfgFilePath));
                         }
                     }
                 }

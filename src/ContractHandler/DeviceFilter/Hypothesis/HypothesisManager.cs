@@ -192,7 +192,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
 
             try
             {
-                var currentConfig = _currentConfig;
+                var latestConfig = _currentConfig;
                 string latestHypothesisConfigXml;
                 HypothesisDiff diffResult;
                 using (var impersonateHelper = new Utilities.Impersonate.ImpersonateHelper())
@@ -206,10 +206,10 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
                     latestHypothesisConfigXml = FetchLatestHypothesisConfig() ?? _currentConfigContent;
                     if (latestHypothesisConfigXml != null)
                     {
-                        currentConfig = HypothesisConfiguration.FromXml(latestHypothesisConfigXml);
+                        latestConfig = HypothesisConfiguration.FromXml(latestHypothesisConfigXml);
                     }
 
-                    if (currentConfig == null)
+                    if (latestConfig == null)
                     {
                         LogUtil.Logger.Info($"No content to work on updating.{latestHypothesisConfigXml} {_currentConfig?.ToIntentedJson()}");
                         //WARNNING: if impersonate return error could cause infinite loop if not limited
@@ -219,21 +219,21 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
                     }
                 }
                 
-                diffResult = HypothesisDiff.Diff(currentConfig, _currentConfig);
+                diffResult = HypothesisDiff.Diff(latestConfig, _currentConfig);
                 LogUtil.Logger.Trace("diff result: " + diffResult.ToIntentedJson());
-                UpdateChangedGroups(currentConfig, diffResult);
+                UpdateChangedGroups(latestConfig, diffResult);
                 LogUtil.Logger.Trace("diff result After update: " + diffResult.ToIntentedJson());
 
-                InsertGroups(diffResult.InsertedGroups, currentConfig);
+                InsertGroups(diffResult.InsertedGroups, latestConfig);
                 RemoveGroups(diffResult.RemovededGroups);
                 foreach (var modifiedGroup in diffResult.ModifiedGroups)
                 {
                     var oldGroup = _currentConfig.Groups[modifiedGroup];
-                    var newGroup = currentConfig.Groups[modifiedGroup];
+                    var newGroup = latestConfig.Groups[modifiedGroup];
                     UpdateGroup(modifiedGroup, newGroup, oldGroup);
                 }
 
-                foreach (var key in Hypothesis.Keys.Where(key => !currentConfig.Groups.Keys.Contains(key)))
+                foreach (var key in Hypothesis.Keys.Where(key => !latestConfig.Groups.Keys.Contains(key)))
                 {
                     Hypothesis.Remove(key);
                 }
@@ -333,9 +333,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
             return amountLeft;
         }
 
-        private void InsertGroups(List<string> diff, HypothesisConfiguration hypothesisConfig)
+        private void InsertGroups(List<string> insertedGroups, HypothesisConfiguration hypothesisConfig)
         {
-            foreach (var insertedGroup in diff)
+            foreach (var insertedGroup in insertedGroups)
             {
                 var diceConfig = new DiceConfig(100); // the remaining amount must be 100
                 foreach (var item in hypothesisConfig.Groups[insertedGroup].Choices)

@@ -116,8 +116,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
 
             if (_curUpeEssential.DeviceId == null)
             {
-                var tmpUpeEssentialHelper = new UpeEssentialHelper();
-                _curUpeEssential = tmpUpeEssentialHelper.GetEssentialFromCred();
+                _curUpeEssential = new UpeEssentialHelper().GetEssentialFromCred();
             }
 
             if (_curUpeEssential.APIKey == null || _curUpeEssential.Cnonce != null)
@@ -140,19 +139,18 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
             UpeEssential retEssential = null;
             if (_curUpeEssential.DeviceId == null)
             {
-                var tmpUpeEssentialHelper = new UpeEssentialHelper();
-                _curUpeEssential = tmpUpeEssentialHelper.GetEssentialFromCred();
+                _curUpeEssential = new UpeEssentialHelper().GetEssentialFromCred();
             }
 
             if (oldEssential == null || oldEssential.Equal(_curUpeEssential))
             {
                 try
                 {
-                    var ret = await RegisterDevice();
-                    if (ret != null)
+                    var registeredEssential = await RegisterDevice();
+                    if (registeredEssential != null)
                     {
-                        _curUpeEssential = ret.Clone();
-                        retEssential = ret.Clone();
+                        _curUpeEssential = registeredEssential.Clone();
+                        retEssential = registeredEssential.Clone();
                     }
                 }
                 catch (Exception e)
@@ -174,8 +172,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
         {
             if (NeedRefreshKey(_curUpeEssential.UtcTime))
             {
-                var tmpUpeEssentialHelper = new UpeEssentialHelper();
-                tmpUpeEssentialHelper.RefreshApiKey(_curUpeEssential);
+                new UpeEssentialHelper().RefreshApiKey(_curUpeEssential);
             }
 
             var ret = await _upeAgentHelper.PostRegisterDevice(_curUpeEssential);

@@ -26,14 +26,14 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
             return sb.ToString();
         }
 
-        public static string DecodeBase64(string code_type, string code)
+        public static string DecodeBase64(string encodingName, string code)
 
         {
             string decodedString = "";
             byte[] encodedDataAsBytes = System.Convert.FromBase64String(code);
             try
             {
-                decodedString = System.Text.Encoding.GetEncoding(code_type).GetString(encodedDataAsBytes);
+                decodedString = System.Text.Encoding.GetEncoding(encodingName).GetString(encodedDataAsBytes);
             }
             catch
             {

@@ -36,9 +36,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis.Model
             set
             {
                 ChoicesMap = new Dictionary<string, Choice>();
-                foreach (var key in value)
+                foreach (var choice in value)
                 {
-                    ChoicesMap[key.Name] = key;
+                    ChoicesMap[choice.Name] = choice;
                 }
             }
         }

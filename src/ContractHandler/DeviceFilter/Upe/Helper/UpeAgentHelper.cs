@@ -113,9 +113,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
         {
             try
             {
-                var strtoConvert = File.ReadAllText(ConfigFilePath);
-
-                return SerializeUtil.Serialization<UpeTagsModel>.FromJson(strtoConvert);
+                return SerializeUtil.Serialization<UpeTagsModel>.FromJson(File.ReadAllText(ConfigFilePath));
             }
             catch (Exception e)
             {

@@ -13,7 +13,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
 {
     class UpeEssentialHelper
     {
-        private static readonly string Did = DeviceInfoResponder.GenerateDeviceId();
+        private static readonly string DeviceId = DeviceInfoResponder.GenerateDeviceId();
         private const ulong CALC_UPEKEY_INTERVAL = 20000;
 
         public UpeEssential GetEssentialFromCred()
@@ -33,7 +33,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
                 upeEssential.AnonUserId = Guid.NewGuid().ToString();
                 helper.SetCredential("UPEUserID", upeEssential.AnonUserId);
             }
-            upeEssential.DeviceId = Did;
+            upeEssential.DeviceId = DeviceId;
 
             return upeEssential;
         }

@@ -142,9 +142,9 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                 {
                     using (System.Management.ManagementObjectSearcher search = new System.Management.ManagementObjectSearcher(WMI_NAMESPACE, "SELECT * FROM " + WMI_CLASS))
                     {
-                        foreach (System.Management.ManagementObject job in search.Get())
+                        foreach (System.Management.ManagementObject srData in search.Get())
                         {
-                            ManagementBaseObject inParams = job.GetMethodParameters(method);
+                            ManagementBaseObject inParams = srData.GetMethodParameters(method);
                             if (keyValuePairs != null)
                             {
                                 foreach (KeyValuePair<string, int> keyValuePair in keyValuePairs)
@@ -152,7 +152,7 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                                     inParams[keyValuePair.Key] = keyValuePair.Value;
                                 }
                             }
-                            ManagementBaseObject outParams = job.InvokeMethod(method, inParams, null);
+                            ManagementBaseObject outParams = srData.InvokeMethod(method, inParams, null);
                             if (outParams != null)
                             {
                                 LogUtil.Logger.Info($"SR:WmiQuery {refer} result {outParams[outParam]}");
