@@ -137,8 +137,7 @@ namespace Evritra.VantageService
         private bool RequestMade(string request, out string response, string requestId)
         {
             var procId = Convert.ToUInt32(requestId.Split('.')[0], 16);
-            var serviceState= _stateMachine.State;
-            switch (serviceState)
+            switch (_stateMachine.State)
             {
                 case ServiceState.ServingSMode:
                     using (new RpcRequestCounter())

@@ -112,9 +112,7 @@ namespace Evritra.VantageService
 
             try
             {
-                var processes = Process.GetProcesses();
-
-                foreach (var process in processes)
+                foreach (var process in Process.GetProcesses())
                 {
                     if( ProcTrustedStatusHelper.IsUWPProcess((UInt32)process.Id, out aumid) && AppIds.Contains(aumid))
                     {
@@ -378,12 +376,12 @@ namespace Evritra.VantageService
                         task.Start();
                         while (true)
                         {
-                            var progress = responseQueue.TryDequeue(out var item, () =>
+                            var dequeued = responseQueue.TryDequeue(out var item, () =>
                             {
                                 IntervalAction(cancellation);
                             }, 3000);
 
-                            if (!progress || item.Type == ResponseType.Response)
+                            if (!dequeued || item.Type == ResponseType.Response)
                             {
                                 break;
                             }
@@ -459,14 +457,14 @@ namespace Evritra.VantageService
             }
         }
 
-        private Response ParseIntermediateResponse(BrokerResponseTask arg)
+        private Response ParseIntermediateResponse(BrokerResponseTask intermediateResponse)
         {
-            if (arg.IsComplete || arg.ContractResponse == null)
+            if (intermediateResponse.IsComplete || intermediateResponse.ContractResponse == null)
             {
                 return null;
             }
 
-            var responseData = arg.ContractResponse.Response?.Data;
+            var responseData = intermediateResponse.ContractResponse.Response?.Data;
 
             var dtype = ImcContractConverter.GetIntermideatResponseDataType(_requestContract, _requestCommand, responseData);
 
@@ -479,7 +477,7 @@ namespace Evritra.VantageService
                     Payload = jsonData,
                     ErrorCode = 0,
                     Type = ResponseType.Progress,
-                    Percentage = arg.PercentageComplete
+                    Percentage = intermediateResponse.PercentageComplete
                 };
             }
 

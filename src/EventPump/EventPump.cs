@@ -78,8 +78,7 @@ namespace Evritra.VantageService.EventPump
 
                 while (_eventQueue.TryDequeue(out oneEvent))
                 {
-                    var @event = oneEvent;
-                    EventTriggerd?.Invoke(this, @event);
+                    EventTriggerd?.Invoke(this, oneEvent);
                 }
 
                 if (_stopped)

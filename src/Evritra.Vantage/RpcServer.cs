@@ -136,8 +136,7 @@ namespace Evritra.Vantage
                     break;
                 }
 
-                var connection = pipe;
-                new Thread(() => Serve(connection, onRequest)) { IsBackground = true, Name = "RpcRequest" }.Start();
+                new Thread(() => Serve(pipe, onRequest)) { IsBackground = true, Name = "RpcRequest" }.Start();
             }
         }
 

@@ -135,7 +135,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
 
         public void RegisterRegistryEvents()
         {
-            if (!RegisteredEvents.TryGetValue(nameof(KnownEvents.RegistryChanged), out var registries))
+            if (!RegisteredEvents.TryGetValue(nameof(KnownEvents.RegistryChanged), out var registrySubscription))
             {
                 return;
             }
@@ -144,7 +144,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
             {
                 if (!ih.SuccefullyImpersonated)
                     return;
-                RegistryChangeEventSource.Instance.Register(registries.EventSubArgs as
+                RegistryChangeEventSource.Instance.Register(registrySubscription.EventSubArgs as
                     RegistryChangeEventSubArgs);
             }
         }
@@ -153,19 +153,19 @@ namespace Evritra.VantageService.ContractHandler.EventPump
         {
             lock (StringLocker.GetLockObject(subscriber))
             {
-                EventAgent ret;
+                EventAgent agent;
                 if (Agents.TryGetValue(subscriber, out var existagent))
-                    ret = existagent;
+                    agent = existagent;
                 else
                 {
-                    ret = subscriber.EndsWith("Addin", StringComparison.InvariantCulture)
+                    agent = subscriber.EndsWith("Addin", StringComparison.InvariantCulture)
                         ? new AddinEventAgent(subscriber)
                         : new EventAgent(subscriber);
 
-                    Agents[subscriber] = ret;
-                    EventPump.Instance.EventTriggerd += ret.OnEvent;
+                    Agents[subscriber] = agent;
+                    EventPump.Instance.EventTriggerd += agent.OnEvent;
                 }
-                return ret;
+                return agent;
             }
         }
 

@@ -51,8 +51,8 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                             nextRunTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         break;
                     case "UnRegisterEvent":
-                        var subscription2 = Serialization<EventSubscription>.FromJson(payload);
-                        agent.UnRegisterEvent(subscription2);
+                        var removedSubscription = Serialization<EventSubscription>.FromJson(payload);
+                        agent.UnRegisterEvent(removedSubscription);
                         response.Payload = agent.GetFullEventSubscription().ToJson();
                         break;
                     default:

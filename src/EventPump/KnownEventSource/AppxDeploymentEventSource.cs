@@ -27,12 +27,12 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
         {
             using (var session = new EventLogSession())
             {
-                using (var c = new EventLogConfiguration(AppxDeploymentEventLogSource, session))
+                using (var logConfig = new EventLogConfiguration(AppxDeploymentEventLogSource, session))
                 {
-                    if (!c.IsEnabled)
+                    if (!logConfig.IsEnabled)
                     {
-                        c.IsEnabled = true;
-                        c.SaveChanges();
+                        logConfig.IsEnabled = true;
+                        logConfig.SaveChanges();
                     }
                 }
             }
@@ -110,13 +110,13 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
         private static string SidToAccountName(SecurityIdentifier sid)
         {
             var name = new StringBuilder(260);
-            uint cbName = (uint)name.Capacity;
+            uint cchName = (uint)name.Capacity;
             var domainName = new StringBuilder(260);
-            uint cbDomainName = (uint)domainName.Capacity;
+            uint cchDomainName = (uint)domainName.Capacity;
             byte[] sidArray = new byte[sid.BinaryLength];
             sid.GetBinaryForm(sidArray, 0);
             SID_NAME_USE peUse;
-            if (!LookupAccountSid(null, sidArray, name, ref cbName, domainName, ref cbDomainName, out peUse))
+            if (!LookupAccountSid(null, sidArray, name, ref cchName, domainName, ref cchDomainName, out peUse))
             {
                 return null;
             }

@@ -21,8 +21,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                 Command = "SubscribeRegChange",
                 Payload = subArg.ToJson(),
             };
-            var request = requestObj.ToJson();
-            client.MakeRequest(request, null, null);
+            client.MakeRequest(requestObj.ToJson(), null, null);
         }
 
         public void Unregister(RegistryChangeEventSubArgs subArg)
@@ -34,8 +33,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                 Command = "UnSubscribeRegChange",
                 Payload = subArg.ToJson(),
             };
-            var request = requestObj.ToJson();
-            client.MakeRequest(request, null, null);
+            client.MakeRequest(requestObj.ToJson(), null, null);
         }
     }
 }
