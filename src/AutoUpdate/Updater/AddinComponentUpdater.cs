@@ -246,21 +246,22 @@ namespace Evritra.VantageService.AutoUpdate.Updater
                     UseShellExecute = false
                 };
 
-                var proc = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
-
-                try
+                using (var proc = new Process { StartInfo = startInfo, EnableRaisingEvents = true })
                 {
-                    Directory.Delete(destinationPath, true);
-                }
-                catch
-                {
-                    // ignored
-                }
+                    try
+                    {
+                        Directory.Delete(destinationPath, true);
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
 
-                SystemSecureFolder.CreateFolder(destinationPath);
-                proc.Start();
-                proc.WaitForExit();
-                succeed = true;
+                    SystemSecureFolder.CreateFolder(destinationPath);
+                    proc.Start();
+                    proc.WaitForExit();
+                    succeed = true;
+                }
             }
             catch (Exception exp)
             {

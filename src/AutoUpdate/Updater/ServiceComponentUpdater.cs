@@ -49,13 +49,14 @@ namespace Evritra.VantageService.AutoUpdate.Updater
                         return false;
                     }
 
-                    var process = Process.Start(_svcInstallerSavePath, "/VERYSILENT /NORESTART /InstParam WaitCommand");
-                    Thread.Sleep(TimeSpan.FromSeconds(5));
-                    if (process != null && !process.HasExited)
+                    using (var process = Process.Start(_svcInstallerSavePath, "/VERYSILENT /NORESTART /InstParam WaitCommand"))
                     {
-                        signal.WaitOne(TimeSpan.FromMinutes(5));
-                        Logger.Trace("Installer is ready to receive command.");
-                        return true;
+                        Thread.Sleep(TimeSpan.FromSeconds(5));
+                        if (process != null && !process.HasExited && signal.WaitOne(TimeSpan.FromMinutes(5)))
+                        {
+                            Logger.Trace("Installer is ready to receive command.");
+                            return true;
+                        }
                     }
                 }
             }
