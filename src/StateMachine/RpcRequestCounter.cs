@@ -7,17 +7,25 @@ namespace Evritra.VantageService.StateMachine
     internal class RpcRequestCounter : IDisposable
     {
         public static int RequestingCount = 0;
+        // a request's count and the state it fires change together, so that no Idle follows a request that has just started
+        private static readonly object Locker = new object();
         public RpcRequestCounter()
         {
-            Interlocked.Add(ref RequestingCount, 1);
-            ServiceStateMachine.Instance.Fire(ServiceStateTrigger.HandleRequest);
+            lock (Locker)
+            {
+                Interlocked.Add(ref RequestingCount, 1);
+                ServiceStateMachine.Instance.Fire(ServiceStateTrigger.HandleRequest);
+            }
         }
 
         public void Dispose()
         {
-            Interlocked.Add(ref RequestingCount, -1);
-            if(UwpClientHelper.AllClientsExited() && RequestingCount==0)
-                ServiceStateMachine.Instance.Fire(ServiceStateTrigger.Idle);
+            lock (Locker)
+            {
+                Interlocked.Add(ref RequestingCount, -1);
+                if(UwpClientHelper.AllClientsExited() && RequestingCount==0)
+                    ServiceStateMachine.Instance.Fire(ServiceStateTrigger.Idle);
+            }
         }
     }
 }
