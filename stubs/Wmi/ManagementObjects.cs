@@ -29,7 +29,7 @@ namespace System.Management
         public void Connect() { }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -47,6 +47,8 @@ namespace System.Management
         }
 
         public PropertyDataCollection Properties => new PropertyDataCollection(this);
+
+        public void Dispose() { }
     }
 
     public class PropertyDataCollection
@@ -105,13 +107,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
         internal ManagementObjectCollection(List<ManagementObject> objects) { _objects = objects; }
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher : IDisposable

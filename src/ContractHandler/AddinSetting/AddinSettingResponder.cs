@@ -49,6 +49,7 @@ namespace Evritra.VantageService.ContractHandler.AddinSetting
             {
                 LogUtil.Logger.Error(ex.Message);
                 res.ErrorCode = 498;
+                res.ErrorDesc = ex.Message;
                 res.Payload = "exception:" + ex.Message;
             }
             return res;

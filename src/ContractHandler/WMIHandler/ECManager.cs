@@ -141,22 +141,26 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                 try
                 {
                     using (System.Management.ManagementObjectSearcher search = new System.Management.ManagementObjectSearcher(WMI_NAMESPACE, "SELECT * FROM " + WMI_CLASS))
+                    using (System.Management.ManagementObjectCollection collection = search.Get())
                     {
-                        foreach (System.Management.ManagementObject srData in search.Get())
+                        foreach (System.Management.ManagementObject srData in collection)
                         {
-                            ManagementBaseObject inParams = srData.GetMethodParameters(method);
-                            if (keyValuePairs != null)
+                            using (srData)
                             {
-                                foreach (KeyValuePair<string, int> keyValuePair in keyValuePairs)
+                                ManagementBaseObject inParams = srData.GetMethodParameters(method);
+                                if (keyValuePairs != null)
                                 {
-                                    inParams[keyValuePair.Key] = keyValuePair.Value;
+                                    foreach (KeyValuePair<string, int> keyValuePair in keyValuePairs)
+                                    {
+                                        inParams[keyValuePair.Key] = keyValuePair.Value;
+                                    }
                                 }
-                            }
-                            ManagementBaseObject outParams = srData.InvokeMethod(method, inParams, null);
-                            if (outParams != null)
-                            {
-                                LogUtil.Logger.Info($"SR:WmiQuery {refer} result {outParams[outParam]}");
-                                invoke_ret = Convert.ToInt32(outParams[outParam]);
+                                ManagementBaseObject outParams = srData.InvokeMethod(method, inParams, null);
+                                if (outParams != null)
+                                {
+                                    LogUtil.Logger.Info($"SR:WmiQuery {refer} result {outParams[outParam]}");
+                                    invoke_ret = Convert.ToInt32(outParams[outParam]);
+                                }
                             }
                         }
                     }

@@ -132,10 +132,12 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
             RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
             try
             {
-                RegistryKey sys = localMachine.OpenSubKey(path);
-                if (sys != null)
+                using (RegistryKey sys = localMachine.OpenSubKey(path))
                 {
-                    return sys.GetValue(keyName);
+                    if (sys != null)
+                    {
+                        return sys.GetValue(keyName);
+                    }
                 }
             }
             catch (Exception exp)
@@ -263,9 +265,10 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
             if (list == null) { list = new List<Player>(); }
             foreach(Player p in list)
             {
+                Process[] psArray = new Process[0];
                 try
                 {
-                    Process[] psArray = Process.GetProcessesByName(p.Name.ToLower().Replace(".exe","").Trim());
+                    psArray = Process.GetProcessesByName(p.Name.ToLower().Replace(".exe","").Trim());
                     foreach(Process ps in psArray)
                     {
                         if (ps != null && ps.Threads.Count > 0)
@@ -284,6 +287,13 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                 catch(Exception e)
                 {
                     LogUtil.Logger.Warn("SR cannot find process for " + p.Name + ", "+  e.Message);
+                }
+                finally
+                {
+                    foreach (Process ps in psArray)
+                    {
+                        ps.Dispose();
+                    }
                 }
             }
             list.RemoveAll(n => n.Suspended);
@@ -540,36 +550,38 @@ namespace Evritra.VantageService.ContractHandler.WMIHandler
                 string keyName = "DisplayFeatureControl";
                 try
                 {
-                    RegistryKey sys = localMachine.OpenSubKey(path, true);
-                    string existKey = sys.GetValueNames().ToList().FirstOrDefault(n => n.ToLower() == keyName.ToLower());
-                    if (existKey != null)
+                    using (RegistryKey sys = localMachine.OpenSubKey(path, true))
                     {
-                        string oldData = sys.GetValue(keyName).ToString();
-                        LogUtil.Logger.Info("SR video.ui.exe current value: " + oldData);
-
-                        if (int.TryParse(oldData, out int oldNum))
+                        string existKey = sys.GetValueNames().ToList().FirstOrDefault(n => n.ToLower() == keyName.ToLower());
+                        if (existKey != null)
                         {
-                            int filterNum = 32;
-                            int newNum = oldNum;
-                            int oldBit = (oldNum >> 5 & 1);
-                            if (enable && oldBit == 1)
+                            string oldData = sys.GetValue(keyName).ToString();
+                            LogUtil.Logger.Info("SR video.ui.exe current value: " + oldData);
+
+                            if (int.TryParse(oldData, out int oldNum))
                             {
-                                newNum = oldNum ^ filterNum;
-                            }
-                            else if(!enable && oldBit == 0)
-                            {
-                                newNum = oldNum | filterNum;
-                            }
-                            if (newNum != oldNum)
-                            {
-                                LogUtil.Logger.Info($"SR video.ui.exe new value: {newNum}");
-                                sys.SetValue(keyName, newNum);
-                            }
-                            else
-                            {
-                                LogUtil.Logger.Info($"SR video.ui.exe not need to change value");
-                            }
+                                int filterNum = 32;
+                                int newNum = oldNum;
+                                int oldBit = (oldNum >> 5 & 1);
+                                if (enable && oldBit == 1)
+                                {
+                                    newNum = oldNum ^ filterNum;
+                                }
+                                else if(!enable && oldBit == 0)
+                                {
+                                    newNum = oldNum | filterNum;
+                                }
+                                if (newNum != oldNum)
+                                {
+                                    LogUtil.Logger.Info($"SR video.ui.exe new value: {newNum}");
+                                    sys.SetValue(keyName, newNum);
+                                }
+                                else
+                                {
+                                    LogUtil.Logger.Info($"SR video.ui.exe not need to change value");
+                                }
                             
+                            }
                         }
                     }
                 }

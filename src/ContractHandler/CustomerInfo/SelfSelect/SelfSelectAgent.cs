@@ -88,9 +88,9 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
 
         public SelfSelectConfig GetConfig()
         {
-            try
+            lock (_locker)
             {
-                lock (_locker)
+                try
                 {
                     using (var holder = new ImpersonateHelper())
                     {
@@ -98,16 +98,16 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
 
                         if (!_lastCfgFilePath.Equals(cfgFilePath))
                         {
-                            _lastCfgFilePath = cfgFilePath;
                             _cachedConfig = SelfSelectConfig.FromJson(System.IO.File.ReadAllText(cfgFilePath));
+                            _lastCfgFilePath = cfgFilePath;
                         }
                     }
                 }
-            }
-            catch (Exception e)
-            {
-                _cachedConfig = new SelfSelectConfig();
-                LogUtil.Logger.Warn("Exception while GetConfig. ErrMsg: " + e.Message);
+                catch (Exception e)
+                {
+                    _cachedConfig = new SelfSelectConfig();
+                    LogUtil.Logger.Warn("Exception while GetConfig. ErrMsg: " + e.Message);
+                }
             }
             return _cachedConfig;
         }

@@ -362,7 +362,8 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis
         public void Dispose()
         {
             _exit = true;
-            _updateEvent.Set();
+            FilterDataSource.OnDataSourceChanged -= OnFilterDataSourceChanged;
+            _updateEvent?.Set();
         }
     }
 }

@@ -6,10 +6,10 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis.Dicer
     public static class Dice
     {
         private const string TobeReserved = "tobeReserved";
+        private static readonly Random Random = new Random();
         public static string Roll(DiceConfig cfg)
         {
-            var random = new Random();
-            var option = random.Next(cfg.TotalAmount);
+            var option = Random.Next(cfg.TotalAmount);
             return cfg.ChoiceArray[option];
         }
 
@@ -21,8 +21,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Hypothesis.Dicer
             }
             var oldSystemCfg = new DiceConfig(oldPercentage);
             oldSystemCfg.AddChoice(TobeReserved, newPercentage);
-            var random = new Random();
-            var option = random.Next(oldSystemCfg.TotalAmount);
+            var option = Random.Next(oldSystemCfg.TotalAmount);
             return !string.Equals(oldSystemCfg.ChoiceArray[option], TobeReserved);
         }
     }

@@ -36,7 +36,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
                     httpClient.DefaultRequestHeaders.Add("clientAgentId", upeEssential.ClientAgentId);
                     httpClient.DefaultRequestHeaders.Add("apikey", upeEssential.APIKey);
                     httpClient.DefaultRequestHeaders.Add("User-Agent", $"VantageService/{ VentageSvcVersionDetector.GetVantageSvcVersion() }");
-                    var url = $"{Evritra.VantageService.Configurations.CloudLinks.UpeUrlBase}/{UpeTagApi}{upeEssential.DeviceId}?type=all_tag";
+                    var url = $"{Evritra.VantageService.Configurations.CloudLinks.UpeUrlBase}{UpeTagApi}{upeEssential.DeviceId}?type=all_tag";
                     var response = await httpClient.GetAsync(new Uri(url));
 
                     responseCode = response.StatusCode;
@@ -77,7 +77,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
                         }
                     };
 
-                    var url = $"{Evritra.VantageService.Configurations.CloudLinks.UpeUrlBase}/{UpeRegistryApi}";
+                    var url = $"{Evritra.VantageService.Configurations.CloudLinks.UpeUrlBase}{UpeRegistryApi}";
                     var registryContent = new HttpStringContent(JsonConvert.SerializeObject(upeRequestBody), UnicodeEncoding.Utf8, "application/json");
                     httpClient.DefaultRequestHeaders.Add("User-Agent", $"VantageService/{ VentageSvcVersionDetector.GetVantageSvcVersion() }");
                     var response = await httpClient.PostAsync(new Uri(url), registryContent);
