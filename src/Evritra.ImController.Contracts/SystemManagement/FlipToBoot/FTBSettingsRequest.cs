@@ -32,7 +32,7 @@ namespace Evritra.ImController.Contracts.SystemManagement.FlipToBoot
 
         [JsonProperty("setting")]
         [XmlElement("Setting", Form = System.Xml.Schema.XmlSchemaForm.Unqualified, IsNullable = true)]
-        public List<Setting> Setting { get; set; }
+        public List<Setting> Setting { get { return settingField; } set { settingField = value; } }
     }
 
     public class Setting
