@@ -79,7 +79,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
 
             if (packgeUsers == null) { return true; }
 
-            return packgeUsers.All(usr => usr.UserSecurityId == "S-15-18");
+            return packgeUsers.All(usr => usr.UserSecurityId == "S-1-5-18");
         }
 
         public void Start() { _eventWatcher.Enabled = true; }
