@@ -28,8 +28,9 @@ namespace Evritra.VantageService.Addin
                 FileSystemUtil.SystemSecureFolder.CreateFolder(fileInfo.DirectoryName);
                 File.WriteAllText(fileName, MachineInfoResponder.GetMachineInformationImp().ToXml());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogUtil.Logger.Warn("failed to write machine information for add-ins, " + ex.Message);
             }
         }
 
