@@ -122,14 +122,17 @@ namespace Evritra.VantageService
 
         private static void InitSuperResolutionAgent()
         {
-            try
+            Task.Run(() =>
             {
-                Task.Run(()=> ContractHandler.WMIHandler.SuperResolutionAgent.GetInstance());
-            }
-            catch (Exception e)
-            {
-                LogUtil.Logger.Warn("start super resolution error "+e.Message);
-            }
+                try
+                {
+                    ContractHandler.WMIHandler.SuperResolutionAgent.GetInstance();
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn("start super resolution error "+e.Message);
+                }
+            });
         }
 
 
