@@ -24,8 +24,9 @@ namespace DeviceInformation
         public static List<ManagementBaseObject> WmiInstances(string className)
         {
             using (var searcher = new ManagementObjectSearcher(@"root\cimv2", "SELECT * FROM " + className))
+            using (var instances = searcher.Get())
             {
-                return searcher.Get().Cast<ManagementBaseObject>().ToList();
+                return instances.Cast<ManagementBaseObject>().ToList();
             }
         }
 
